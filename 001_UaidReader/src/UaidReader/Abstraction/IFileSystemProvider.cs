@@ -1,0 +1,15 @@
+using System.Threading.Tasks;
+
+namespace UaidReader.Abstraction
+{
+  /// <summary>
+  /// Writes elementary file dumps to a folder and reads files back.
+  /// </summary>
+  public interface IFileSystemProvider
+  {
+    void DumpNewFolder();
+    void EF_DumpAsync(string name, byte[] buffer);
+    Task<byte[]> GetFileBufferAsync(string filePath);
+
+  }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace UaidReader.Exceptions
+{
+    public class ConnectionTransmitException : Exception
+    {
+        public ConnectionTransmitException()
+        {
+
+        }
+        public ConnectionTransmitException(string message) : base(message)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using UaidReader.Abstraction;
+using UaidReader.Common;
+using UaidReader.ElementaryFiles;
+using UaidReader.ui.Abstraction;
+using UaidReader.ui.Implementation;
+
+namespace UaidReader.ui.ViewModels
+{
+    internal static class DataGroupInfoHelper
+    {
+        /// <summary>
+        /// Returns the existing step with this id, or a new one that is not added. Reusing the
+        /// existing instance keeps a status already reported.
+        /// </summary>
+        public static IDataGroupInfo GetOrCreate(this ObservableCollection<IDataGroupInfo> Collection, int idx)
+        {
+            var rez = Collection.Where(x => x.Id == idx).FirstOrDefault();
+
+            return rez ?? new DataGroupInfo(idx);
+        }
+
+        /// <summary>
+        /// Adds a missing step so later status updates show, and never creates a second step with
+        /// the same Id.
+        /// </summary>
+        public static IDataGroupInfo GetOrAppend(this ObservableCollection<IDataGroupInfo> Collection, int idx)
+        {
+            var rez = Collection.Where(x => x.Id == idx).FirstOrDefault();
+
+            if (rez == null)
+            {
+                rez = new DataGroupInfo(idx);
+                Collection.Add(rez);
+            }
+
+            return rez;
+        }
+    }
+
+    public class ReaingStepsViewModel : BindableBase
+    {
+        private readonly IAppDesktop AppDesktop;
+
+        public ObservableCollection<IDataGroupInfo> Steps { get; private set; }
+
+        /// <summary>
+        /// These lists decide which optional groups each document type shows. Other types get only
+        /// the base groups.
+        /// </summary>
+        private static readonly List<DocumentType> includeDG11_12 = new List<DocumentType>() { DocumentType.Passport, DocumentType.ID, DocumentType.IDS, DocumentType.IDM };
+        private static readonly List<DocumentType> includeDG32 = new List<DocumentType>() { DocumentType.ID, DocumentType.IDS, DocumentType.IDM };
+        private static readonly List<DocumentType> includeDG33_35 = new List<DocumentType>() { DocumentType.ID };
+        
+        public ReaingStepsViewModel(IAppDesktop AppDesktop, IAppCore core)
+        {
+            this.AppDesktop = AppDesktop;
+            // Step 0 is the secure session setup. It stays Wait until CardAuthenticationComplite
+            // marks it OK.
+            Steps = new ObservableCollection<IDataGroupInfo>()
+            {
+                new DataGroupInfo(0, "Встановлення захищеної сесії") { Status = DataGroupStatus.Wait }
+            };
+            core.DocumentInstallation += (s, e) => DoDocumentInstallation(s, e);
+            core.ReadingStatus += (s, e) => ReadingStatus(s, e);
+            core.CardAuthenticationComplite += (s, e) => CardAuthenticationComplite(s, e);
+        }
+
+        private void DoDocumentInstallation(object sender, MrtdDocumentEventArgs e)
+        {
+            // The order of this list is the display order.
+            var info = new List<IDataGroupInfo>()
+            {
+                this.Steps.GetOrCreate(SFI.DataGroup1),
+                this.Steps.GetOrCreate(SFI.DataGroup2),
+                this.Steps.GetOrCreate(SFI.DataGroup5),
+                this.Steps.GetOrCreate(SFI.DataGroup7)
+            };
+
+            // E.g. Passport adds DG11 and DG12 but not DG32. IDS and IDM add DG11, DG12 and DG32.
+            if (includeDG11_12.Contains(e.Type))
+            {
+                info.Add(this.Steps.GetOrCreate(SFI.DataGroup11));
+                info.Add(this.Steps.GetOrCreate(SFI.DataGroup12));
+            }
+
+            info.Add(this.Steps.GetOrCreate(SFI.DataGroup13));
+
+            if (includeDG32.Contains(e.Type))
+            {
+                info.Add(this.Steps.GetOrCreate(SFI.DataGroup32));
+            }
+
+            // Only ID adds DG33 and DG34.
+            if (includeDG33_35.Contains(e.Type))
+            {
+                info.Add(this.Steps.GetOrCreate(SFI.DataGroup33));
+                info.Add(this.Steps.GetOrCreate(SFI.DataGroup34));
+            }
+            
+            // The new list is swapped in with one Invoke. Clear also drops step 0, and a later
+            // authentication event appends it again at the end.
+            this.AppDesktop.Invoke(
+                new Action(
+                    delegate ()
+                    {
+                        this.Steps.Clear();
+
+                        foreach (var idata in info)
+                        {
+                            this.Steps.Add(idata);
+                        }
+                    }
+                )            
+            );
+        }
+
+        private void ReadingStatus(object sender, MrtdReaderStatusEventArgs e)
+        {
+            this.AppDesktop.Invoke(
+                new Action(
+                   delegate ()
+                   {
+                       // EF_COM, EF_SOD, EF_CVCA and DG14 have no step of their own, so returning
+                       // here keeps GetOrAppend from creating one.
+                       if (e.DataGropNumber == SFI.EF_COM)
+                       {
+                           return; //не треба говорити, що ця дата група знайдена
+                       }
+
+                       if (e.DataGropNumber == SFI.EF_SOD)
+                       {
+                           return; //не треба говорити, що ця дата група знайдена
+                       }
+
+                       if (e.DataGropNumber == SFI.EF_CVCA)
+                       {
+                           return; //не треба говорити, що ця дата група знайдена
+                       }
+
+                       if (e.DataGropNumber == SFI.DataGroup14)
+                       {
+                           return; //не треба говорити, що ця дата група знайдена
+                       }
+
+                       // A group not in the current list, e.g. DG3, is appended with its name from
+                       // the DataGroupInfo table.
+                       var info = this.Steps.GetOrAppend(e.DataGropNumber);
+
+                       switch (e.Status)
+                       {
+                           case EF_ReaderStatus.None:
+                               info.Status = DataGroupStatus.Wait;
+                               break;
+
+                           case EF_ReaderStatus.Ok:
+                               info.Status = DataGroupStatus.OK;
+                               break;
+
+                           case EF_ReaderStatus.Error:
+                               info.Status = DataGroupStatus.Error;
+                               info.Description = e.Description;
+                               break;
+
+                           // A group absent from the document counts as OK rather than an error.
+                           case EF_ReaderStatus.NoFindInDoc:
+                               info.Status = DataGroupStatus.OK;
+                               break;
+
+                           // ErrorReading leaves the step's status and description unchanged.
+                           case EF_ReaderStatus.ErrorReading:
+                               break;
+
+                           case EF_ReaderStatus.MatchHashError:
+                               info.Status = DataGroupStatus.Error;
+                               info.Description = e.Description;
+                               break;
+                       }
+                   }
+               )
+            );
+        }
+
+        private void CardAuthenticationComplite(object sender, EventArgs e)
+        {
+            this.AppDesktop.Invoke(
+                new Action(
+                    delegate ()
+                    {
+                        // GetOrAppend recreates the session step if a rebuild removed it.
+                        this.Steps.GetOrAppend(0).Status = DataGroupStatus.OK;
+                    }
+                )
+            );
+        }
+    }
+}
