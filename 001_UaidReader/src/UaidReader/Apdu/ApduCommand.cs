@@ -71,7 +71,7 @@ namespace UaidReader.Apdu
             byte bP1,
             byte bP2,
             byte[] baData,
-            byte? bLe)
+            byte? bLe = null)
         {
             Cla = bCla;
             Ins = bIns;

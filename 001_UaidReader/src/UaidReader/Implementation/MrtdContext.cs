@@ -64,7 +64,7 @@ namespace UaidReader.Implementation
 
 			switch (key.Access)
 			{
-				case AccessType.Bac:
+				case AccessType.BacMrz:
 					// The returned context replaces the plain one, so every later command goes
 					// through the authenticated session. Any access type other than BAC is handled
 					// as PACE.
@@ -238,11 +238,11 @@ namespace UaidReader.Implementation
 			document.Type = mrz.DocType;
 			document.Government = mrz.Government;
 			document.Nationality = mrz.Nationality;
-			document.Expiry = mrz.ExpiryDate.Value;
+			document.Expiry = mrz.ExpiryDate.Date;
 			document.Sex = mrz.Sex;
 			document.FirstNameEng = mrz.FirstName;
 			document.LastNameEng = mrz.LastName;
-			document.Birth = mrz.BirthDate.Value;
+			document.Birth = mrz.BirthDate.Date;
 
 			if (mrz.DocType == DocumentType.P)
 			{
@@ -722,7 +722,7 @@ namespace UaidReader.Implementation
 							await FileSystem.EF_dump("ed.cvcaId.dat", res14.Data);
 							LogHelper.Log("[MrtdContext][TerminalAuthenticationAsync]foreach cvcaIds");
 
-							var cvcaIds = Utils.ParceCVCertId(res14.Data);
+							var cvcaIds = Asn1.BSI.Utils.ParceCVCertId(res14.Data);
 							for (int i = 0; i < cvcaIds.Length; i++)
 							{
 								var cvcaId = cvcaIds[i];

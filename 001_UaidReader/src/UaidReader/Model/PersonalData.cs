@@ -14,7 +14,7 @@ namespace UaidReader.Model
     /// and the fN names match the Order number.
     /// </summary>
     [DataContract(Namespace = "")]
-    public class PersonalData : IPersonalData, ISODInfo, IDSTUInfo
+    public class PersonalData : IDocument, ISODInfo, IDSTUInfo
     {
         /// <summary>
         /// Type, Birth, Sex, Expiry, DateOfIssue and MRZ carry no DataMember, so they are left out

@@ -1,0 +1,9 @@
+namespace UaidReader.Abstraction
+{
+  /// <summary>
+  /// A document read from the chip; the models in Model/PersonalData.cs implement it.
+  /// </summary>
+  public interface IDocument : IPersonalData
+  {
+  }
+}
