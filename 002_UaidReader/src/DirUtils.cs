@@ -4,7 +4,7 @@ using System.IO;
 namespace UaidReader
 {
     /// <summary>
-    /// All folder properties return paths ending in a backslash, so callers append a bare file name
+    /// All folder properties return paths ending in a separator, so callers append a bare file name
     /// by plain concatenation.
     /// </summary>
     public static class DirUtils
@@ -15,7 +15,7 @@ namespace UaidReader
         {
             get
             {
-                string path = $"{Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)}\\{AppId}\\";
+                string path = $"{Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)}{Path.DirectorySeparatorChar}{AppId}{Path.DirectorySeparatorChar}";
                 // The folder is created on every read. CreateDirectory does nothing when it
                 // already exists.
                 Directory.CreateDirectory(path);
@@ -33,7 +33,7 @@ namespace UaidReader
         {
             get
             {
-                string path = $"{DataFolder}{"certificates"}\\";
+                string path = $"{DataFolder}{"certificates"}{Path.DirectorySeparatorChar}";
                 Directory.CreateDirectory(path);
 
                 return path;
@@ -44,7 +44,7 @@ namespace UaidReader
         {
             get
             {
-                string path = $"{DataFolder}{"cvcerts"}\\";
+                string path = $"{DataFolder}{"cvcerts"}{Path.DirectorySeparatorChar}";
                 Directory.CreateDirectory(path);
 
                 return path;
@@ -60,7 +60,7 @@ namespace UaidReader
             {
                 // The folder name has minute resolution, so dumps started within the same minute
                 // share one folder.
-                string path = $"{DataFolder}{"dump"}\\{DateTime.Now.ToString("yy-MM-dd_HH_mm")}\\";
+                string path = $"{DataFolder}{"dump"}{Path.DirectorySeparatorChar}{DateTime.Now.ToString("yy-MM-dd_HH_mm")}{Path.DirectorySeparatorChar}";
                 Directory.CreateDirectory(path);
 
                 return path;

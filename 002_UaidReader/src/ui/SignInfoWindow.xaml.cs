@@ -1,5 +1,5 @@
 using UaidReader.ui.Forms;
-using UaidReader.ui.Utils;
+using UaidReader.ui.utils;
 using System.Windows;
 
 namespace UaidReader.ui

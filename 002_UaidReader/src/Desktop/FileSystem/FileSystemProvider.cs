@@ -75,7 +75,7 @@ namespace UaidReader.Desktop.FileSystem
                 this.DumpNewFolder();
             }
 
-            this.SaveDataToFileAsync($"{this.DumpFolder}{name}", buffer, DataFormat.String);
+            this.SaveDataToFileAsync($"{this.DumpFolder}{name}", buffer, DataFormat.Hex);
         }
 
 #endregion

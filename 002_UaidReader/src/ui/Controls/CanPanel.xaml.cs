@@ -64,7 +64,7 @@ namespace UaidReader.ui.Controls
                 return;
             }
 
-            BtClick?.Invoke(this, new PaceKeyMaterial(this.Password, AccessType.Can));
+            BtClick?.Invoke(this, new PaceKeyMaterial(this.Password, AccessType.PaceCan));
         }
         #endregion
 

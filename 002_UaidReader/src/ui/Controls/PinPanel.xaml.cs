@@ -63,7 +63,7 @@ namespace UaidReader.ui.Controls
                 return;
             }
 
-            BtClick?.Invoke(this, new PaceKeyMaterial(this.Password, AccessType.Pin));
+            BtClick?.Invoke(this, new PaceKeyMaterial(this.Password, AccessType.PacePin1));
         }
         #endregion
 

@@ -51,8 +51,8 @@ namespace UaidReader.ui.ViewModels
         /// These lists decide which optional groups each document type shows. Other types get only
         /// the base groups.
         /// </summary>
-        private static readonly List<DocumentType> includeDG11_12 = new List<DocumentType>() { DocumentType.Passport, DocumentType.ID, DocumentType.IDS, DocumentType.IDM };
-        private static readonly List<DocumentType> includeDG32 = new List<DocumentType>() { DocumentType.ID, DocumentType.IDS, DocumentType.IDM };
+        private static readonly List<DocumentType> includeDG11_12 = new List<DocumentType>() { DocumentType.ID, DocumentType.TT, DocumentType.TP, DocumentType.AC };
+        private static readonly List<DocumentType> includeDG32 = new List<DocumentType>() { DocumentType.ID, DocumentType.TT, DocumentType.TP };
         private static readonly List<DocumentType> includeDG33_35 = new List<DocumentType>() { DocumentType.ID };
         
         public ReaingStepsViewModel(IAppDesktop AppDesktop, IAppCore core)
@@ -80,7 +80,7 @@ namespace UaidReader.ui.ViewModels
                 this.Steps.GetOrCreate(SFI.DataGroup7)
             };
 
-            // E.g. Passport adds DG11 and DG12 but not DG32. IDS and IDM add DG11, DG12 and DG32.
+            // E.g. AC adds DG11 and DG12 but not DG32. TT and TP add DG11, DG12 and DG32.
             if (includeDG11_12.Contains(e.Type))
             {
                 info.Add(this.Steps.GetOrCreate(SFI.DataGroup11));
@@ -152,29 +152,29 @@ namespace UaidReader.ui.ViewModels
 
                        switch (e.Status)
                        {
-                           case EF_ReaderStatus.None:
+                           case EF_ReaderStatus.Reading:
                                info.Status = DataGroupStatus.Wait;
                                break;
 
-                           case EF_ReaderStatus.Ok:
+                           case EF_ReaderStatus.Read:
                                info.Status = DataGroupStatus.OK;
                                break;
 
-                           case EF_ReaderStatus.Error:
+                           case EF_ReaderStatus.ReadError:
                                info.Status = DataGroupStatus.Error;
                                info.Description = e.Description;
                                break;
 
-                           // A group absent from the document counts as OK rather than an error.
-                           case EF_ReaderStatus.NoFindInDoc:
+                           // A group whose hash or signature checks out is OK.
+                           case EF_ReaderStatus.Verified:
                                info.Status = DataGroupStatus.OK;
                                break;
 
-                           // ErrorReading leaves the step's status and description unchanged.
-                           case EF_ReaderStatus.ErrorReading:
+                           // Verification leaves the step's status and description unchanged.
+                           case EF_ReaderStatus.Verification:
                                break;
 
-                           case EF_ReaderStatus.MatchHashError:
+                           case EF_ReaderStatus.VerifiedError:
                                info.Status = DataGroupStatus.Error;
                                info.Description = e.Description;
                                break;

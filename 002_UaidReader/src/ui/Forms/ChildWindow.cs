@@ -1,0 +1,23 @@
+using System.Windows;
+
+namespace UaidReader.ui.Forms
+{
+    /// <summary>
+    /// Base of the program's dialogs: a window centred on its owner and kept out of the task bar.
+    /// </summary>
+    public class ChildWindow : Window
+    {
+        public ChildWindow() : this(Application.Current?.MainWindow)
+        {
+        }
+
+        public ChildWindow(Window owner)
+        {
+            // A window cannot own itself; the first window of the program has no owner.
+            if (owner != null && owner != this && owner.IsLoaded)
+                Owner = owner;
+            WindowStartupLocation = Owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
+            ShowInTaskbar = false;
+        }
+    }
+}
