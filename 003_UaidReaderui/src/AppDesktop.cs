@@ -302,7 +302,7 @@ namespace UaidReader.ui
 					throw new Exception("Увага! Термін дії ліцензії завершився!");
 				}
 
-				var key = new PaceKeyMaterial(w.OldPinText, AccessType.PIN1);
+				var key = new PaceKeyMaterial(w.OldPinText, AccessType.PacePin1);
 				var newpin = w.NewPinText;
 				var newpuk = w.NewPukText;
 
@@ -321,7 +321,7 @@ namespace UaidReader.ui
 							throw new Exception("Помилка встановлення сесії");
 						}
 
-						ok = await AppCore.ChangePinPuk(newpin, newpuk, AccessType.PIN1);
+						ok = await AppCore.ChangePinPuk(newpin, newpuk, AccessType.PacePin1);
 						if (!ok)
 						{
 							throw new Exception("PIN/PUK не змінено");
@@ -400,7 +400,7 @@ namespace UaidReader.ui
 						return;
 					}
 
-					if (key.Access == AccessType.PIN1)
+					if (key.Access == AccessType.PacePin1)
 					{
 						if (key is PaceKeyMaterial pkey)
 						{
@@ -448,19 +448,19 @@ namespace UaidReader.ui
 				// still becomes the document.
 				switch (document.Type)
 				{
-					case DocumentType.Passport:
+					case DocumentType.P:
 						MainWindow.Content = new PassportView();
 						break;
-					case DocumentType.IDDocument:
+					case DocumentType.ID:
 						MainWindow.Content = new IDDocumentView();
 						break;
-					case DocumentType.IDeGovCard:
+					case DocumentType.TT:
 						MainWindow.Content = new TDocumentView();
 						break;
-					case DocumentType.IDeGovERP:
+					case DocumentType.TP:
 						MainWindow.Content = new PDocumentView();
 						break;
-					case DocumentType.RegistrationCertificate:
+					case DocumentType.AC:
 						MainWindow.Content = new ACDocumentView();
 						break;
 				}

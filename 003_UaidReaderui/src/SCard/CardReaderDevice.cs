@@ -13,7 +13,7 @@ namespace UaidReader.ui.SCard
     /// <summary>
     /// One reader reached through WinSCard; it tracks card presence and owns the card handle.
     /// </summary>
-    class CardReaderDevice : Disposable, ICardReaderDevice
+    class CardReaderDevice : Disposable, ICardReaderDevice, IDelegateStatus
     {
         private ContextHandle Context;
 

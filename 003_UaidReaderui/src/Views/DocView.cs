@@ -66,6 +66,10 @@ namespace UaidReader.ui.Views
                 wnd.ShowDialog();
             }));
 
+            // Експорт
+            menu.Add(new MenuButton("Зберегти в XML", OnXmlExport));
+            menu.Add(new MenuButton("Зберегти в CSV", OnCsvExport));
+
             // Друк
             menu.Add(new MenuButton("Друк документу (ctrl+p)", (sender, eArgs) => {
                 // A context that is not an IDocument is passed on as null, so PrintManager decides
@@ -76,6 +80,11 @@ namespace UaidReader.ui.Views
             // Продовження
             base.CreateMenu(menu);
         }
+
+        /// <summary>
+        /// Opens the signer-info window for the signature of a registration or marriage record.
+        /// </summary>
+        public ICommand SignatureCommand { get; } = new Command((s) => new SignInfoWindow { Title = "ЕЦП запису", DataContext = s }.ShowDialog());
 
         /// <summary>
         /// Exports the shown personal data to XML; the images are written to the same folder as the

@@ -95,7 +95,7 @@ namespace UaidReader.ui.Views
             {
                 // PACE key material may carry a CAN or a PIN; any access type other than CAN goes
                 // to the PIN panel.
-                if (pkm.Access == Common.AccessType.CAN)
+                if (pkm.Access == UaidReader.Common.AccessType.PaceCan)
                 {
                     rbCan.IsChecked = true;
                     CanPanel.Restore((PaceKeyMaterial)restoreKey);

@@ -1,0 +1,13 @@
+namespace UaidReader.ui.Views
+{
+    /// <summary>
+    /// Page of a document TPDocument (TP).
+    /// </summary>
+    public partial class PDocumentView : DocView
+    {
+        public PDocumentView()
+        {
+            InitializeComponent();
+        }
+    }
+}
