@@ -88,6 +88,23 @@ namespace UaidReader.Tests.Decoder
         }
 
         [Fact]
+        public void Dg2FillsRepeatedNestedTemplates()
+        {
+            var dg = Ctx.Parce<DataGroup2>(T("75", T("7F61", T("02", H("02")),
+                T("7F60", T("A1", H("8002 0101")), T("5F2E", H("FFD8"))), T("7F60", T("A1", H("8002 0101")), T("5F2E", H("FFD9"))))));
+            Assert.Equal(2, dg.Images.Count);
+            Assert.Equal(H("FFD8"), dg.Images.Image0.Data);
+            Assert.Equal(H("FFD9"), dg.Images.Image1.Data);
+            Assert.Null(dg.Images.Image2);
+        }
+
+        [Fact]
+        public void Dg13CustomObjectGetsExactlyItsContents()
+        {
+            Assert.Equal(H("3003 020100"), Ctx.Parce<DataGroup13>(H("6D 05 3003 020100 9000")).CMS);
+        }
+
+        [Fact]
         public void Dg32RecordGivesNotationSignatureAndKeyId()
         {
             var dg = Ctx.Parce<DataGroup32>(T("7F20", T("30", T("04", S("м.<Київ")), T("5F26", S("20200115")), Notation), SigAlg, T("03", H("00 AABBCC"))));
