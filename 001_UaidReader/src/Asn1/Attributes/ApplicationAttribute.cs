@@ -1,7 +1,7 @@
 namespace Asn1.Attributes
 {
     /// <summary>
-    /// Marks an application-class tag. Nothing shown here reads OutOfOrder.
+    /// Marks an application-class tag. ParcerContext reads OutOfOrder: the tagged elements may then come in any order.
     /// </summary>
     public class ApplicationAttribute : Asn1NoteAttribute
     {
