@@ -58,6 +58,11 @@ namespace UaidReader.Model
             // padding only at the end.
             return string.Format("{0}{1}", Value.PadRight(9, '<'), Crc);
         }
+
+        /// <summary>
+        /// The ten-character field with its check digit, as BacKeyMaterial takes it.
+        /// </summary>
+        public static implicit operator string(DocumentNumber self) => self?.ToString();
     }
 
     /// <summary>
@@ -96,6 +101,8 @@ namespace UaidReader.Model
         {
             return string.Format("{0}{1}", Value, Crc);
         }
+
+        public static implicit operator string(DocumentDate self) => self?.ToString();
     }
 
     public class MrzModel

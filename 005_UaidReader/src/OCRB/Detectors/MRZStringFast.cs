@@ -57,19 +57,19 @@ namespace UaidReader.OCRB.Detectors
                 switch (MRZReader.Read(aa, 2))
                 {
                     case "P<":
-                        DocType = DocumentType.Passport;
+                        DocType = DocumentType.P;
                         break;
                     case "ID":
-                        DocType = DocumentType.Id;
+                        DocType = DocumentType.ID;
                         break;
                     case "TT":
-                        DocType = DocumentType.Etd;
+                        DocType = DocumentType.TT;
                         break;
                     case "TP":
-                        DocType = DocumentType.Series;
+                        DocType = DocumentType.TP;
                         break;
                     case "AC":
-                        DocType = DocumentType.Crew;
+                        DocType = DocumentType.AC;
                         break;
                     default:
                         throw new ArgumentException("Bad MRZ string.");
@@ -78,7 +78,7 @@ namespace UaidReader.OCRB.Detectors
                 // These three characters are skipped in both layouts.
                 MRZReader.Read(aa, 3);
 
-                if (DocType == DocumentType.Passport)
+                if (DocType == DocumentType.P)
                 {
                     // For passports the rest of the first line is skipped, so the number starts at
                     // the second line: 2 + 3 + 39 = 44 characters.
@@ -130,7 +130,7 @@ namespace UaidReader.OCRB.Detectors
             if (MRZHash.Calc(BirthDate.Value) != BirthDate.Crc) return false;
             if (MRZHash.Calc(ExpiryDate.Value) != ExpiryDate.Crc) return false;
 
-            if (DocType == DocumentType.Passport)
+            if (DocType == DocumentType.P)
             {
                 var hash = new MRZHash();
 
