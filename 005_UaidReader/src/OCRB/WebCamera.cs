@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using OpenCvSharp;
+using CaptureProperty = OpenCvSharp.VideoCaptureProperties;
 
 namespace UaidReader.OCRB
 {
