@@ -13,8 +13,8 @@ namespace UaidReader.ui.Forms
 
         public ChildWindow(Window owner)
         {
-            // A window cannot own itself; the first window of the program has no owner.
-            if (owner != null && owner != this && owner.IsLoaded)
+            // Only a window already shown can own another; without one the dialog centres on screen.
+            if (owner != null && owner.IsLoaded)
                 Owner = owner;
             WindowStartupLocation = Owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
             ShowInTaskbar = false;
