@@ -1,0 +1,71 @@
+// Stand-in tool (card maker for the virtual chip): small BER-TLV writer and reader.
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace CardMaker
+{
+    public static class Der
+    {
+        /// <summary>Tag (one or two bytes), minimal length, then the parts one after another.</summary>
+        public static byte[] T(int tag, params byte[][] parts)
+        {
+            var value = parts.SelectMany(p => p).ToArray();
+            var r = new List<byte>();
+            if (tag > 0xFF) r.Add((byte)(tag >> 8));
+            r.Add((byte)tag);
+            int n = value.Length;
+            if (n < 0x80) r.Add((byte)n);
+            else if (n < 0x100) r.AddRange(new byte[] { 0x81, (byte)n });
+            else if (n < 0x10000) r.AddRange(new byte[] { 0x82, (byte)(n >> 8), (byte)n });
+            else r.AddRange(new byte[] { 0x83, (byte)(n >> 16), (byte)(n >> 8), (byte)n });
+            r.AddRange(value);
+            return r.ToArray();
+        }
+
+        public static byte[] S(string text) => Encoding.UTF8.GetBytes(text ?? "");
+
+        public static byte[] Int(int v) => v < 0x80 ? new[] { (byte)v } : new[] { (byte)(v >> 8), (byte)v };
+
+        /// <summary>OID contents from dotted text (arcs below 128 past the first two, as all used here).</summary>
+        public static byte[] Oid(string dotted)
+        {
+            var arcs = dotted.Split('.').Select(long.Parse).ToArray();
+            var r = new List<byte> { (byte)(arcs[0] * 40 + arcs[1]) };
+            foreach (var a in arcs.Skip(2))
+            {
+                var b = new List<byte> { (byte)(a & 0x7F) };
+                for (long v = a >> 7; v > 0; v >>= 7) b.Insert(0, (byte)(0x80 | (v & 0x7F)));
+                r.AddRange(b);
+            }
+            return T(0x06, r.ToArray());
+        }
+
+        /// <summary>Top-level elements: tag and contents.</summary>
+        public static List<KeyValuePair<int, byte[]>> Read(byte[] data)
+        {
+            var res = new List<KeyValuePair<int, byte[]>>();
+            int i = 0;
+            while (i < data.Length)
+            {
+                int tag = data[i++];
+                if ((tag & 0x1F) == 0x1F)
+                {
+                    do tag = tag << 8 | data[i]; while ((data[i++] & 0x80) != 0);
+                }
+                int len = data[i++];
+                if (len > 0x80)
+                {
+                    int n = len & 0x7F;
+                    len = 0;
+                    while (n-- > 0) len = len << 8 | data[i++];
+                }
+                res.Add(new KeyValuePair<int, byte[]>(tag, data.Skip(i).Take(len).ToArray()));
+                i += len;
+            }
+            return res;
+        }
+
+        public static byte[] Find(byte[] data, int tag) => Read(data).FirstOrDefault(p => p.Key == tag).Value;
+    }
+}
