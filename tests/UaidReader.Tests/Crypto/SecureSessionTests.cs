@@ -7,6 +7,7 @@ using Org.BouncyCastle.Crypto.Macs;
 using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
+using BSI.Abstraction;
 using UaidReader.Abstraction;
 using UaidReader.Apdu;
 using UaidReader.Common;
@@ -195,6 +196,109 @@ namespace UaidReader.Tests.Crypto
             AccessException error = await Assert.ThrowsAsync<AccessException>(() => session);
             Assert.Equal(Convert.ToUInt16(sw, 16), error.Status);
             Assert.Equal(tries, error.AttemptsRemaining);
+        }
+    
+        /// <summary>
+        /// Serves READ BINARY from a file image (by SFI or of the current EF); 6B00 beyond its end.
+        /// </summary>
+        static Func<byte[], string> FileReader(byte[] file, List<string> log) => sent =>
+        {
+            log.Add(Convert.ToHexString(sent));
+            int offset = (sent[2] & 0x80) != 0 ? sent[3] : sent[2] << 8 | sent[3];
+            return offset >= file.Length ? "6B00" : Convert.ToHexString(file, offset, Math.Min(sent[4], file.Length - offset)) + "9000";
+        };
+
+        [Fact]
+        public async Task ReadEFReadsHeaderThenTheWholeTlvInChunks()
+        {
+            byte[] file = Hex("77820100" + string.Concat(Enumerable.Range(0, 256).Select(i => i.ToString("X2"))) + "FFFF");
+            var log = new List<string>();
+
+            EFResponse response = await ContextUtils.ReadEFAsync(Card(Enumerable.Repeat(FileReader(file, log), 3)), 0x1D);
+
+            Assert.True(response.IsOk);
+            Assert.Equal(file.Take(260), response.Data);
+            Assert.Equal(new[] { "00B09D0008", "00B00008DF", "00B000E71D" }, log);
+        }
+
+        [Theory]
+        [InlineData("7F2003010203" + "7F20020405", 2)]
+        [InlineData("7F2003010203" + "7F20020405" + "FFFFFFFF", 2)]
+        [InlineData("", -1)]
+        public async Task ReadEFGroupsReadsRecordsToTheEndOfTheFile(string file, int count)
+        {
+            var log = new List<string>();
+            Func<byte[], string> reader = file.Length == 0 ? Step(null, "6A82") : FileReader(Hex(file), log);
+
+            IEnumerable<byte[]> records = await ContextUtils.ReadEFGroupsAsync(Card(Enumerable.Repeat(reader, 6)), 0x01);
+
+            if (count < 0)
+            {
+                Assert.Null(records);
+                return;
+            }
+            Assert.Equal(new[] { "7F2003010203", "7F20020405" }, records.Select(Convert.ToHexString));
+            Assert.Equal(new[] { "00B0810008", "00B0000608", "00B0000B08" }, log);
+        }
+
+        [Theory]
+        [InlineData(true, 128)]
+        [InlineData(false, 32)]
+        public void KeyAgreementGivesBothSidesTheSameSecret(bool dh, int length)
+        {
+            var provider = new CryptoProvider();
+            using (IDHGenerator terminal = dh ? provider.CreateDH() : provider.CreateECDH())
+            using (IDHGenerator chip = dh ? provider.CreateDH() : provider.CreateECDH())
+            {
+                byte[] pkTerminal = terminal.GenerateKey(), pkChip = chip.GenerateKey();
+                byte[] secret = terminal.Compute(pkChip);
+                Assert.Equal(length, secret.Length);
+                Assert.Equal(secret, chip.Compute(pkTerminal));
+            }
+        }
+
+        class Certificate : ICertificate
+        {
+            public string IssuerId { get; set; }
+            public string SubjectId { get; set; }
+            public CrtType Type { get; set; }
+            public DateTime EffectiveDate => DateTime.MinValue;
+            public DateTime ExpirationDate => DateTime.MaxValue;
+            public byte[] GetEncoded() => Hex("7F21087F4E01" + ((int)Type).ToString("X2") + "5F3701BB");
+            public bool IsPrivateLoaded => Type == CrtType.IS;
+            public bool Sign(byte[] buffer, out byte[] sign) => throw new NotSupportedException();
+        }
+
+        class Chain : List<ICertificate>, IStorage
+        {
+            public byte[] Signed;
+            public IStorage SequenceCrt(string SubjectId) => this;
+            public byte[] Sign(ICertificate crt, byte[] data) { Signed = data; return Hex("5151"); }
+        }
+
+        [Fact]
+        public async Task TerminalAuthenticationSendsTheChainAndSignsTheChallenge()
+        {
+            var chain = new Chain
+            {
+                new Certificate { IssuerId = "TERM1", SubjectId = "TERM1", Type = CrtType.CV },
+                new Certificate { IssuerId = "DV1", SubjectId = "TERM1", Type = CrtType.IS },
+                new Certificate { IssuerId = "CVCA1", SubjectId = "DV1", Type = CrtType.DVOD },
+            };
+            var cookies = new Dictionary<int, byte[]> { [0] = Hex("AA"), [1] = Hex("0102"), [2] = Hex("0304") };
+            IApduContext card = Card(new[]
+            {
+                Step("002281B60783054356434131", "9000"),
+                Step("002A00BE087F4E01025F3701BB", "9000"),
+                Step("002281B6058303445631", "9000"),
+                Step("002A00BE087F4E01035F3701BB", "9000"),
+                Step("002281A40783055445524D31", "9000"),
+                Step("0084000008", "11223344556677889000"),
+                Step("00820000025151", "9000"),
+            });
+
+            Assert.True(await TerminalAuthentication.InitializeAsync(card, chain, cookies));
+            Assert.Equal("0102" + "1122334455667788" + "0304", Convert.ToHexString(chain.Signed));
         }
     }
 }
