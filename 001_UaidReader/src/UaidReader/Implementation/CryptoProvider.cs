@@ -17,8 +17,6 @@ using UaidReader.Abstraction;
 using UaidReader.Common;
 using UaidReader.Extensions;
 
-[assembly: InternalsVisibleTo("UaidReader.Tests")]
-
 namespace UaidReader.Implementation
 {
     /// <summary>
