@@ -168,7 +168,8 @@ namespace GS.SCard
             int offset;
             if ((p1 & 0x80) != 0)
             {
-                int sfi = p1 & 0x1F;
+                // The project reads DG32-34 as SFI 0x20-0x22 too, so P1 keeps all seven bits.
+                int sfi = p1 & 0x7F;
                 byte[] file = null;
                 if (!appSelected) file = sfi == 0x1C ? cardAccess : null;
                 else if (sm == null) return Error(0x6982);
