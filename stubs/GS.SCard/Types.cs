@@ -25,11 +25,8 @@ namespace GS.SCard
     public struct SCARD_READERSTATE
     {
         public string m_szReader;
-        public IntPtr m_pvUserData;
         public uint m_dwCurrentState;
         public uint m_dwEventState;
-        public uint m_cbAtr;
-        public byte[] m_rgbAtr;
     }
 
     public struct SCARD_IO_REQUEST
@@ -40,19 +37,12 @@ namespace GS.SCard
 
     public enum Scope : uint
     {
-        User = 0,
-        Terminal = 1,
         System = 2
     }
 
     public enum ErrorCode : int
     {
-        Success = 0,
-        UnknownReader = unchecked((int)0x80100009),
-        Timeout = unchecked((int)0x8010000A),
-        NoSmartcard = unchecked((int)0x8010000C),
-        NoReadersAvailable = unchecked((int)0x8010002E),
-        RemovedCard = unchecked((int)0x80100069)
+        Success = 0
     }
 }
 
@@ -61,8 +51,8 @@ namespace GS.SCard.Consts
     public static class WinErrors
     {
         public const int SCARD_S_SUCCESS = 0;
+        public const int SCARD_E_INSUFFICIENT_BUFFER = unchecked((int)0x80100008);
         public const int SCARD_E_UNKNOWN_READER = unchecked((int)0x80100009);
-        public const int SCARD_E_TIMEOUT = unchecked((int)0x8010000A);
         public const int SCARD_E_NO_SMARTCARD = unchecked((int)0x8010000C);
         public const int SCARD_E_NO_READERS_AVAILABLE = unchecked((int)0x8010002E);
         public const int SCARD_W_REMOVED_CARD = unchecked((int)0x80100069);
@@ -74,7 +64,6 @@ namespace GS.SCard.Constants
     [Flags]
     public enum SCardProtocol : uint
     {
-        SCARD_PROTOCOL_UNDEFINED = 0,
         SCARD_PROTOCOL_T0 = 1,
         SCARD_PROTOCOL_T1 = 2
     }
@@ -84,12 +73,6 @@ namespace GS.SCard.Enums
 {
     public enum SCARD_CARD_STATE : uint
     {
-        UNKNOWN = 0,
-        ABSENT = 1,
-        PRESENT = 2,
-        SWALLOWED = 3,
-        POWERED = 4,
-        NEGOTIABLE = 5,
-        SPECIFIC = 6
+        UNKNOWN = 0
     }
 }

@@ -23,7 +23,7 @@ namespace GS.SCard
             byte[] list = Encoding.UTF8.GetBytes(VirtualReader.ReaderName + "\0\0");
             if (mszReaders != null)
             {
-                if (mszReaders.Length < list.Length) return unchecked((int)0x80100008);
+                if (mszReaders.Length < list.Length) return WinErrors.SCARD_E_INSUFFICIENT_BUFFER;
                 Buffer.BlockCopy(list, 0, mszReaders, 0, list.Length);
             }
             pcchReaders = list.Length;
@@ -71,7 +71,7 @@ namespace GS.SCard
             Buffer.BlockCopy(pbSendBuffer, 0, command, 0, cbSendLength);
             byte[] response = hCard.Session?.Transmit(command);
             if (response == null) return WinErrors.SCARD_W_REMOVED_CARD;
-            if (response.Length > pcbRecvLength) return unchecked((int)0x80100008);
+            if (response.Length > pcbRecvLength) return WinErrors.SCARD_E_INSUFFICIENT_BUFFER;
             Buffer.BlockCopy(response, 0, pbRecvBuffer, 0, response.Length);
             pcbRecvLength = response.Length;
             return WinErrors.SCARD_S_SUCCESS;

@@ -101,6 +101,7 @@ namespace UaidReader.Tests.EndToEnd
             var d = new Description(VirtualCards.Sample(sample));
             var mrz = d.MrzInformation;
             if (access == AccessType.BacMrz) return new BacKeyMaterial(mrz.Substring(0, 10), mrz.Substring(10, 7), mrz.Substring(17, 7));
+            if (access == AccessType.PaceMrz) return new PaceKeyMaterial(mrz, access);
             return new PaceKeyMaterial(d[access == AccessType.PaceCan ? "CAN" : access == AccessType.PacePin1 ? "PIN" : "PUK"], access);
         }
 
@@ -116,6 +117,7 @@ namespace UaidReader.Tests.EndToEnd
         [Theory]
         [InlineData(AccessType.PaceCan)]
         [InlineData(AccessType.PacePin1)]
+        [InlineData(AccessType.PaceMrz)]
         [InlineData(AccessType.BacMrz)]
         public async Task IdCard_IsReadWholeAndVerified_WithEachKey(AccessType access)
         {
