@@ -7,6 +7,9 @@ using LicenseApp.Pages;
 using LicenseApp.Properties;
 using Microsoft.Win32;
 using UaidReader;
+using UaidReader.Core.Extentions;
+using UaidReader.Extensions;
+using UaidReader.license;
 
 namespace LicenseApp.ViewModels
 {

@@ -10,6 +10,7 @@ using LicenseApp.Pages;
 using LicenseApp.Properties;
 using Microsoft.Win32;
 using UaidReader;
+using UaidReader.license;
 
 namespace LicenseApp.ViewModels
 {
@@ -190,6 +191,8 @@ namespace LicenseApp.ViewModels
                         // Dispose.
                         await file.FlushAsync();
                     }
+                    // The request is out: the licence file it brings back is loaded on the next page.
+                    await navigationManager.NextAsync(typeof(FinishOfflineLicenseViewModel));
                 }
             }
             catch

@@ -8,6 +8,7 @@ using LicenseApp.Models.Xml;
 using LicenseApp.Pages;
 using LicenseApp.Properties;
 using UaidReader;
+using UaidReader.license;
 
 namespace LicenseApp.ViewModels
 {

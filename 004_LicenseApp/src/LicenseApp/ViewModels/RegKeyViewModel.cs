@@ -3,6 +3,7 @@ using LicenseApp.Common;
 using LicenseApp.Pages;
 using LicenseApp.Properties;
 using UaidReader;
+using UaidReader.license;
 
 namespace LicenseApp.ViewModels
 {
@@ -83,6 +84,7 @@ namespace LicenseApp.ViewModels
                 RegisterKey1 = array[0];
                 RegisterKey2 = array[1];
                 RegisterKey3 = array[2];
+                RegisterKey4 = array[3];
             }
         }
 
@@ -102,7 +104,7 @@ namespace LicenseApp.ViewModels
                 // Parts are joined with '-', e.g. "ABCD-EFGH-IJKL-MNOP", the same format the
                 // constructor splits. The key is stored before navigating.
                 LicenseManager.Instance.SetRegKey(registerKey1 + "-" + registerKey2 + "-" + registerKey3 + "-" + registerKey4);
-                await navigationManager.NextAsync(typeof(HomeViewModel));
+                await navigationManager.NextAsync(typeof(TypeLicenseViewModel));
             }
         }
     }

@@ -1,0 +1,8 @@
+namespace LicenseApp.Common
+{
+    public enum LicenseType
+    {
+        Online,
+        Offline
+    }
+}
