@@ -100,32 +100,35 @@ namespace UaidReader.Tests.License
 
         /// <summary>
         /// Each refused licence fails for its own reason. The signed ones are signed here by a key of
-        /// the test whose self-signed certificate even bears ca_license's name; none is certified by
-        /// ca_license, whose private key nobody holds.
+        /// the test, certified by a test CA that even bears ca_license's name; none is certified by
+        /// ca_license, whose private key nobody holds. "offered": the test CA is handed in as the
+        /// certificate to go with ca_license, and counts for nothing since ca_license does not certify it.
         /// </summary>
         [Theory]
         [InlineData("none", "[LicenseManager]No licence.")]
         [InlineData("hex", "[LicenseManager]Malformed licence")]
         [InlineData("xml", "[LicenseManager]Malformed licence")]
         [InlineData("uncertified", "[LicenseManager]Licence not certified by ca_license.")]
+        [InlineData("offered", "[LicenseManager]Licence not certified by ca_license.")]
         [InlineData("expired", "[LicenseManager]Licence expired.")]
         public void LicenceIsRefused(string kind, string reason)
         {
             LicenseManager.CaLicense = Resources.ca_license;
+            X509Certificate testCa = null;
             string licence = kind switch
             {
                 "none" => string.Empty,
                 "hex" => "3003020101",
                 "xml" => "<License>MAMCAQE=</License>",
-                "uncertified" => SignedByTest(DateTime.Today.AddYears(1)),
-                _ => SignedByTest(DateTime.Today.AddDays(-1)),
+                "expired" => SignedByTest(DateTime.Today.AddDays(-1), out testCa),
+                _ => SignedByTest(DateTime.Today.AddYears(1), out testCa),
             };
             Capture capture = new Capture();
             LoggerBase previous = LogHelper.Logger;
             LogHelper.Logger = capture;
             try
             {
-                Assert.False(LicenseManager.Instance.CheckLicenseKey(licence, null));
+                Assert.False(LicenseManager.Instance.CheckLicenseKey(licence, kind == "offered" ? testCa : null));
             }
             finally
             {
@@ -134,26 +137,37 @@ namespace UaidReader.Tests.License
             Assert.StartsWith(reason, capture.Lines.Last(line => line.StartsWith("[LicenseManager]")));
         }
 
-        private static string SignedByTest(DateTime dataEnd)
+        private static string SignedByTest(DateTime dataEnd, out X509Certificate testCa)
         {
-            ECKeyPairGenerator generator = new ECKeyPairGenerator();
-            generator.Init(new KeyGenerationParameters(new SecureRandom(), 256));
-            AsymmetricCipherKeyPair key = generator.GenerateKeyPair();
-            X509Name name = new X509Name("CN=ca_license");
-            X509V3CertificateGenerator certificates = new X509V3CertificateGenerator();
-            certificates.SetSerialNumber(BigInteger.One);
-            certificates.SetIssuerDN(name);
-            certificates.SetSubjectDN(name);
-            certificates.SetNotBefore(DateTime.UtcNow.AddDays(-2));
-            certificates.SetNotAfter(DateTime.UtcNow.AddYears(2));
-            certificates.SetPublicKey(key.Public);
-            X509Certificate certificate = certificates.Generate(new Asn1SignatureFactory("SHA256WITHECDSA", key.Private));
+            AsymmetricCipherKeyPair caKey = NewKey();
+            testCa = Certify("CN=ca_license", caKey.Public, "CN=ca_license", caKey.Private);
+            AsymmetricCipherKeyPair key = NewKey();
+            X509Certificate certificate = Certify("CN=licence", key.Public, "CN=ca_license", caKey.Private);
 
             CmsSignedDataGenerator cms = new CmsSignedDataGenerator();
             cms.AddSigner(key.Private, certificate, CmsSignedGenerator.DigestSha256);
             cms.AddCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new[] { certificate })));
             byte[] content = Encoding.UTF8.GetBytes($"<LicenseInfo DataEnd=\"{dataEnd:yyyy-MM-dd}\" />");
             return cms.Generate(new CmsProcessableByteArray(content), true).GetEncoded().ToHex();
+        }
+
+        private static AsymmetricCipherKeyPair NewKey()
+        {
+            ECKeyPairGenerator generator = new ECKeyPairGenerator();
+            generator.Init(new KeyGenerationParameters(new SecureRandom(), 256));
+            return generator.GenerateKeyPair();
+        }
+
+        private static X509Certificate Certify(string subject, AsymmetricKeyParameter publicKey, string issuer, AsymmetricKeyParameter issuerKey)
+        {
+            X509V3CertificateGenerator certificates = new X509V3CertificateGenerator();
+            certificates.SetSerialNumber(BigInteger.One);
+            certificates.SetIssuerDN(new X509Name(issuer));
+            certificates.SetSubjectDN(new X509Name(subject));
+            certificates.SetNotBefore(DateTime.UtcNow.AddDays(-2));
+            certificates.SetNotAfter(DateTime.UtcNow.AddYears(2));
+            certificates.SetPublicKey(publicKey);
+            return certificates.Generate(new Asn1SignatureFactory("SHA256WITHECDSA", issuerKey));
         }
     }
 }
