@@ -135,6 +135,7 @@ namespace UaidReader.Tests.EndToEnd
             Assert.Equal(new DateTime?[] { new DateTime(2020, 4, 1), new DateTime(2023, 6, 15) }, id.RegistrationPlaces.Select(r => r.Date));
             Assert.Equal(new[] { "ШЕВЧЕНКО ОКСАНА ПЕТРІВНА", "РОЗІРВАННЯ ШЛЮБУ" }, id.Marriages.Select(r => r.Value));
             Assert.Equal(new DateTime?[] { new DateTime(2015, 8, 20), new DateTime(2019, 2, 11) }, id.Marriages.Select(r => r.Date));
+            Assert.Equal(("М. ЛЬВІВ, ПЛ. РИНОК, 5", "РОЗІРВАННЯ ШЛЮБУ"), (id.LastRegistrationPlace.Value, id.LastMarriage.Value));
             Assert.True(id.RegistrationTax.IsValid && !id.RegistrationTax.IsRejected);
             Assert.Equal("3265012345", id.RegistrationTax.Number);
             foreach (var image in new[] { id.FacialImageBuffer, id.PhotoBuffer, id.SignBuffer })

@@ -321,10 +321,10 @@ namespace UaidReader.Model
         {
             get
             {
-                // A null list yields default(DateValue) instead of throwing; the first element is
-                // taken as the latest, so the list order decides which entry is "last".
+                // A null list yields default(DateValue) instead of throwing; the list is oldest
+                // first (MrtdContext reverses the chip's order), so the latest is the last element.
                 Registrations registrationPlaces = this.RegistrationPlaces;
-                return (registrationPlaces != null) ? registrationPlaces.FirstOrDefault(): default(DateValue);
+                return (registrationPlaces != null) ? registrationPlaces.LastOrDefault(): default(DateValue);
             }
         }
     }
@@ -368,9 +368,9 @@ namespace UaidReader.Model
             get
             {
                 Marriages marriages = this.Marriages;
-                // A null list gives default(DateValue), and the first entry is taken as the latest
-                // marriage.
-                return (marriages != null) ? marriages.FirstOrDefault(): default(DateValue);
+                // A null list gives default(DateValue); the list is oldest first, so the last
+                // entry is the latest marriage.
+                return (marriages != null) ? marriages.LastOrDefault(): default(DateValue);
             }
         }
     }
