@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Asn1.X509;
@@ -54,6 +57,7 @@ namespace UaidReader.Tests.Wpf
 
         public VerificationTests()
         {
+            UaidReader.Crypto.Provider ??= new UaidReader.Implementation.CryptoProvider();
             ca = Certificate("CN=Test CSCA, O=Test", caKey.Public, "CN=Test CSCA, O=Test", caKey.Private, 1);
             storage.Add(ca);
             signer = Certificate("CN=Test Signer, O=Test Org, SERIALNUMBER=12345678", signerKey.Public, "CN=Test CSCA, O=Test", caKey.Private, 0x01020A0B);
@@ -105,7 +109,7 @@ namespace UaidReader.Tests.Wpf
         [InlineData(Signer.Good, ValidState.Verified)]
         [InlineData(Signer.ChangedData, ValidState.Error)]
         [InlineData(Signer.Unknown, ValidState.Error)]
-        public async System.Threading.Tasks.Task Dg13SignerIsChecked(Signer who, ValidState expected)
+        public async Task Dg13SignerIsChecked(Signer who, ValidState expected)
         {
             var cms = Cms(who, CmsSignedGenerator.Data, Encoding.UTF8.GetBytes("DSTU signed data"));
 
@@ -132,13 +136,11 @@ namespace UaidReader.Tests.Wpf
             var bytes = notation.GetEncoded();
             sig.BlockUpdate(bytes, 0, bytes.Length);
             var record = new DerApplicationSpecific(tag, new Asn1EncodableVector(notation,
-                new AlgorithmIdentifier(X9ObjectIdentifiersEcdsaWithSha256), new DerBitString(sig.GenerateSignature()))).GetEncoded();
+                new AlgorithmIdentifier(Org.BouncyCastle.Asn1.X9.X9ObjectIdentifiers.ECDsaWithSha256), new DerBitString(sig.GenerateSignature()))).GetEncoded();
             if (who == Signer.ChangedData)
                 Change(record, Encoding.UTF8.GetBytes("KHRESHCHATYK"));
             return record;
         }
-
-        private static readonly DerObjectIdentifier X9ObjectIdentifiersEcdsaWithSha256 = new DerObjectIdentifier("1.2.840.10045.4.3.2");
 
         [Theory]
         [InlineData(0x20, Signer.Good, ValidState.Verified)]
@@ -146,7 +148,7 @@ namespace UaidReader.Tests.Wpf
         [InlineData(0x22, Signer.Good, ValidState.Verified)]
         [InlineData(0x21, Signer.ChangedData, ValidState.Error)]
         [InlineData(0x20, Signer.Unknown, ValidState.Error)]
-        public async System.Threading.Tasks.Task RecordSignatureIsCheckedWithStorageCertificate(int sfi, Signer who, ValidState expected)
+        public async Task RecordSignatureIsCheckedWithStorageCertificate(int sfi, Signer who, ValidState expected)
         {
             // The signer's certificate is found by the trailing bytes of its serial number.
             storage.Add(signer);
@@ -156,6 +158,44 @@ namespace UaidReader.Tests.Wpf
 
             Assert.Equal(expected, info.State);
             Assert.Equal(who == Signer.Unknown ? null : "Test Signer", info.SubjectCN);
+        }
+        private static byte[] Lds(string hashOid, int dg, byte[] hash) => new DerSequence(new DerInteger(0),
+            new DerSequence(new DerObjectIdentifier(hashOid)),
+            new DerSequence(new DerSequence(new DerInteger(dg), new DerOctetString(hash)))).GetEncoded();
+
+        [Theory]
+        [InlineData(Signer.Good, false, ValidState.Verified)]
+        [InlineData(Signer.Good, true, ValidState.Error)]
+        [InlineData(Signer.Unknown, false, ValidState.Error)]
+        public async Task DataGroupIsCheckedAgainstSod(Signer who, bool changeDg, ValidState expected)
+        {
+            var dg1 = Encoding.ASCII.GetBytes("a\u0005_\u001f\u0002P<");
+            var sod = Cms(who, "2.23.136.1.1.1", Lds("2.16.840.1.101.3.4.2.1", 1, SHA256.HashData(dg1)));
+            var context = new VerificationContext(storage);
+
+            Assert.Equal(who == Signer.Good ? ValidState.Verified : ValidState.Error, (await context.LoadSodAsync(sod)).State);
+            if (changeDg)
+                dg1[4] ^= 1;
+            var info = await context.VerifyDataGroupAsync(SFI.DataGroup1, dg1);
+
+            Assert.Equal(expected, info.State);
+            Assert.Equal(!changeDg, await context.MatchDataGroupAsync(SFI.DataGroup1, dg1));
+        }
+
+        [Theory]
+        [InlineData("2.16.840.1.101.3.4.2.1", 1, false, true)]
+        [InlineData("2.16.840.1.101.3.4.2.1", 1, true, false)]
+        [InlineData("2.16.840.1.101.3.4.2.1", 2, false, false)]
+        [InlineData("1.3.14.3.2.26", 1, false, true)]
+        public async Task MatchContextComparesHashes(string hashOid, int sfi, bool change, bool expected)
+        {
+            var data = Encoding.ASCII.GetBytes("DG1 file");
+            var hash = hashOid == "1.3.14.3.2.26" ? SHA1.HashData(data) : SHA256.HashData(data);
+            var match = MatchContext.Parse(new MemoryStream(Lds(hashOid, 1, hash)));
+            if (change)
+                data[0] ^= 1;
+
+            Assert.Equal(expected, await match.MatchAsync(sfi, data));
         }
     }
 }
