@@ -233,8 +233,8 @@ namespace UaidReader.ui.Implementation
                 var places = rp.RegistrationPlaces;
                 if (places == null)
                     return;
-                // Only the first registration place is printed.
-                var current = places.FirstOrDefault();  //Поки що тільки одне місце
+                // Only the latest registration place is printed: the list is oldest first.
+                var current = places.LastOrDefault();  //Поки що тільки одне місце
                 if (current != null)
                 {
                     var t = new Table() { CellSpacing = 3, Margin = new Thickness(0, 10, 0, 0) };
@@ -263,8 +263,8 @@ namespace UaidReader.ui.Implementation
                 var marriages = m.Marriages;
                 if (marriages == null)
                     return;
-                // Only the first marriage record is printed.
-                var current = marriages.FirstOrDefault();  //Поки що тільки одне сімєний стан
+                // Only the latest marriage record is printed: the list is oldest first.
+                var current = marriages.LastOrDefault();  //Поки що тільки одне сімєний стан
                 if (current != null)
                 {
                     var t = new Table() { CellSpacing = 0, Margin = new Thickness(0, 10, 0, 0) };
