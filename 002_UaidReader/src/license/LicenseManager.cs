@@ -40,7 +40,7 @@ namespace UaidReader.license
 
         /// <summary>
         /// ca_license (DER): the "ca_license" entry of the Properties.Resources of the program this
-        /// runs in (its entry assembly).
+        /// runs in (its entry assembly), neutral resources only: no satellite file stands in for it.
         /// </summary>
         public static byte[] CaLicense { get; internal set; } = FromEntryAssembly();
 
@@ -208,7 +208,7 @@ namespace UaidReader.license
             {
                 Assembly program = Assembly.GetEntryAssembly();
                 string name = program?.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith(".Properties.Resources.resources"));
-                return name == null ? null : new ResourceManager(name.Substring(0, name.Length - ".resources".Length), program).GetObject("ca_license") as byte[];
+                return name == null ? null : new ResourceManager(name.Substring(0, name.Length - ".resources".Length), program).GetObject("ca_license", System.Globalization.CultureInfo.InvariantCulture) as byte[];
             }
             catch (Exception e)
             {
