@@ -22,9 +22,8 @@ namespace Asn1.BSI
         /// <returns></returns>
         public static string[] ParceCVCertId(byte[] buffer)
         {
-            // Returns the text of the first element and, if present, the text under the next
-            // length field. The second value's tag byte is not skipped, so the byte at that
-            // position is read as a length.
+            // Returns the text of the first element and, if present, of the second one (EF.CVCA
+            // holds up to two CARs, padded with zeros).
             int offset = 0, length = 0;
             int tag = 0, @class = 0;
             var res = new List<string>();
@@ -32,7 +31,7 @@ namespace Asn1.BSI
             {
                 res.Add(Encoding.UTF8.GetString(buffer, offset, length)); // 5F20 CPI
                 offset += length;
-                if (Asn1.Utils.GetLength(buffer, ref offset, ref length) && length > 0)
+                if (Asn1.Utils.GetObject(buffer, ref offset, ref length, ref tag, ref @class) && length > 0)
                 {
                     res.Add(Encoding.UTF8.GetString(buffer, offset, length)); // 5F20 CPI
                 }
