@@ -31,7 +31,7 @@ namespace UaidReader.Tests.EndToEnd
     public sealed class VirtualCards : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "uaid-e2e-" + Guid.NewGuid().ToString("N"));
-        readonly string[] certificates = Directory.GetFiles(DirUtils.PathToCertificates);
+        readonly List<string> certificates = new List<string>();
         public readonly CardReaderManager Manager = new CardReaderManager();
 
         public VirtualCards()
@@ -48,13 +48,21 @@ namespace UaidReader.Tests.EndToEnd
         public string Make(string name, string description)
         {
             var folder = Path.Combine(Root, name);
-            Maker.Make(new Description(description), folder, DirUtils.PathToCertificates);
+            // The certificates folder is the machine's, shared with every other run: only the
+            // files made here are put there and taken away again.
+            var made = Path.Combine(Root, name + ".crt");
+            Maker.Make(new Description(description), folder, made);
+            foreach (var file in Directory.GetFiles(made))
+            {
+                certificates.Add(Path.Combine(DirUtils.PathToCertificates, Path.GetFileName(file)));
+                File.Copy(file, certificates[^1], true);
+            }
             return folder;
         }
 
         public void Dispose()
         {
-            foreach (var file in Directory.GetFiles(DirUtils.PathToCertificates).Except(certificates)) File.Delete(file);
+            foreach (var file in certificates) File.Delete(file);
             Directory.Delete(Root, true);
         }
     }
