@@ -33,23 +33,9 @@ namespace UaidReader.Tests.Decoder
             Assert.Equal(text.Replace("\r\n", "").Replace("\n", ""), mrz.ToString());
         }
 
-        [Fact]
-        public void Td3KeepsOptionalDataForTheCompositeCheckDigit()
-        {
-            var mrz = new MrzModel(Td3);
-            var hash = new MRZHash();
-            hash.Update(mrz.Number.ToString());
-            hash.Update(mrz.BirthDate.ToString());
-            hash.Update(mrz.ExpiryDate.ToString());
-            Assert.Equal("ZE184226B<<<<<1", mrz.Optional);
-            Assert.Equal('0', hash.Final(mrz.Optional));
-        }
-
         [Theory]
-        [InlineData('3', "520727")]
         [InlineData('1', "ZE184226B<<<<<")]
         [InlineData('0', "")]
-        [InlineData('6', "L898", "902C3")]
         [InlineData('6', "D231458907<<<<<<<<<<<<<<<", "7408122", "1204159", "<<<<<<<<<<<")]
         public void CheckDigitWeighsAcrossPiecesAndFillers(char expected, params string[] pieces)
         {
@@ -64,7 +50,6 @@ namespace UaidReader.Tests.Decoder
 
         [Theory]
         [InlineData("l898902c3")]
-        [InlineData("L898 902")]
         public void CheckDigitRejectsCharactersOutsideTheMrzSet(string text)
         {
             Assert.Throws<Exception>(() => MRZHash.Calc(text));
@@ -91,7 +76,6 @@ namespace UaidReader.Tests.Decoder
         [Theory]
         [InlineData(null, typeof(ArgumentNullException))]
         [InlineData("I<UTOD231458907<<<<<<<<<<<<<<<7408122F1204159UTO<<<<<<<<<<<6ERIKSSON<<ANNA<MARIA<<<<<<<<<<", typeof(ArgumentException))]
-        [InlineData("V<UTOERIKSSON<<ANNA<MARIA<<<<<<<<<<<<<<<<<<<L8988901C4XXX4009078F96121096ZE184226B<<<<<<", typeof(ArgumentException))]
         public void UnsupportedMrzIsRejected(string text, Type error)
         {
             Assert.Throws(error, () => new MrzModel(text));

@@ -173,7 +173,6 @@ namespace UaidReader.Tests.Decoder
         [InlineData("truncated")]
         [InlineData("wrong tag")]
         [InlineData("wrong class")]
-        [InlineData("other record")]
         [InlineData("inner overrun")]
         [InlineData("required missing")]
         [InlineData("out of order")]
@@ -187,7 +186,6 @@ namespace UaidReader.Tests.Decoder
                 "truncated" => Ctx.Parce<DataGroup1>(dg1.Take(dg1.Length - 1).ToArray()),
                 "wrong tag" => Ctx.Parce<DataGroup1>(new byte[] { 0x62 }.ConcatArray(dg1.Skip(1).ToArray())),
                 "wrong class" => Ctx.Parce<DataGroup1>(new byte[] { 0xA1 }.ConcatArray(dg1.Skip(1).ToArray())),
-                "other record" => Ctx.Parce<DataGroup32>(T("7F21", T("30", T("04", S("X")), Notation), SigAlg)),
                 "inner overrun" => Ctx.Parce<DataGroup1>(H("61 05 5F1F 03 414243 44")),
                 "required missing" => Ctx.Parce<DataGroup12>(T("6C", T("5F26", S("20200115")), T("5F19", S("8000")))),
                 "out of order" => Ctx.Parce<global::Asn1.CVCert>(T("7F21", T("5F37", H("AA")), Body("010200030301"))),

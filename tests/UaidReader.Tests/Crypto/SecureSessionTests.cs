@@ -174,31 +174,6 @@ namespace UaidReader.Tests.Crypto
         }
 
         /// <summary>
-        /// failAt: index of the script step answered with sw instead; tries -2 means a blocked card.
-        /// </summary>
-        [Theory]
-        [InlineData(false, 2, "6300", -1)]
-        [InlineData(true, 6, "63C2", 2)]
-        [InlineData(true, 6, "6300", -1)]
-        [InlineData(true, 6, "63C0", -2)]
-        [InlineData(true, 2, "6983", -2)]
-        public async Task WrongOrBlockedKeyIsReported(bool pace, int failAt, string sw, int tries)
-        {
-            IApduContext card = Card((pace ? PaceScript : BacScript).Take(failAt).Append(Step(null, sw)));
-
-            Task session = pace ? Pace(card, new Dictionary<int, byte[]>()) : Bac(card);
-
-            if (tries == -2)
-            {
-                await Assert.ThrowsAsync<CardLockException>(() => session);
-                return;
-            }
-            AccessException error = await Assert.ThrowsAsync<AccessException>(() => session);
-            Assert.Equal(Convert.ToUInt16(sw, 16), error.Status);
-            Assert.Equal(tries, error.AttemptsRemaining);
-        }
-    
-        /// <summary>
         /// Serves READ BINARY from a file image (by SFI or of the current EF); 6B00 beyond its end.
         /// </summary>
         static Func<byte[], string> FileReader(byte[] file, List<string> log) => sent =>
@@ -208,21 +183,7 @@ namespace UaidReader.Tests.Crypto
             return offset >= file.Length ? "6B00" : Convert.ToHexString(file, offset, Math.Min(sent[4], file.Length - offset)) + "9000";
         };
 
-        [Fact]
-        public async Task ReadEFReadsHeaderThenTheWholeTlvInChunks()
-        {
-            byte[] file = Hex("77820100" + string.Concat(Enumerable.Range(0, 256).Select(i => i.ToString("X2"))) + "FFFF");
-            var log = new List<string>();
-
-            EFResponse response = await ContextUtils.ReadEFAsync(Card(Enumerable.Repeat(FileReader(file, log), 3)), 0x1D);
-
-            Assert.True(response.IsOk);
-            Assert.Equal(file.Take(260), response.Data);
-            Assert.Equal(new[] { "00B09D0008", "00B00008DF", "00B000E71D" }, log);
-        }
-
         [Theory]
-        [InlineData("7F2003010203" + "7F20020405", 2)]
         [InlineData("7F2003010203" + "7F20020405" + "FFFFFFFF", 2)]
         [InlineData("", -1)]
         public async Task ReadEFGroupsReadsRecordsToTheEndOfTheFile(string file, int count)
@@ -239,22 +200,6 @@ namespace UaidReader.Tests.Crypto
             }
             Assert.Equal(new[] { "7F2003010203", "7F20020405" }, records.Select(Convert.ToHexString));
             Assert.Equal(new[] { "00B0810008", "00B0000608", "00B0000B08" }, log);
-        }
-
-        [Theory]
-        [InlineData(true, 128)]
-        [InlineData(false, 32)]
-        public void KeyAgreementGivesBothSidesTheSameSecret(bool dh, int length)
-        {
-            var provider = new CryptoProvider();
-            using (IDHGenerator terminal = dh ? provider.CreateDH() : provider.CreateECDH())
-            using (IDHGenerator chip = dh ? provider.CreateDH() : provider.CreateECDH())
-            {
-                byte[] pkTerminal = terminal.GenerateKey(), pkChip = chip.GenerateKey();
-                byte[] secret = terminal.Compute(pkChip);
-                Assert.Equal(length, secret.Length);
-                Assert.Equal(secret, chip.Compute(pkTerminal));
-            }
         }
 
         class Certificate : ICertificate

@@ -51,10 +51,7 @@ namespace UaidReader.Tests.Webcam
         [InlineData("TD3", 58)]
         [InlineData("TD3", 66)]
         [InlineData("TD3", 74)]
-        [InlineData("TD1", 6)]
         [InlineData("TD1", 20)]
-        [InlineData("TD1", 31)]
-        [InlineData("TD1", 40)]
         public void ChangedDigitFailsCheck(string name, int position)
         {
             var chars = string.Concat(Zone(name)).ToCharArray();

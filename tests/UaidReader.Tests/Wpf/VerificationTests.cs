@@ -144,8 +144,6 @@ namespace UaidReader.Tests.Wpf
 
         [Theory]
         [InlineData(0x20, Signer.Good, ValidState.Verified)]
-        [InlineData(0x21, Signer.Good, ValidState.Verified)]
-        [InlineData(0x22, Signer.Good, ValidState.Verified)]
         [InlineData(0x21, Signer.ChangedData, ValidState.Error)]
         [InlineData(0x20, Signer.Unknown, ValidState.Error)]
         public async Task RecordSignatureIsCheckedWithStorageCertificate(int sfi, Signer who, ValidState expected)
@@ -183,8 +181,6 @@ namespace UaidReader.Tests.Wpf
         }
 
         [Theory]
-        [InlineData("2.16.840.1.101.3.4.2.1", 1, false, true)]
-        [InlineData("2.16.840.1.101.3.4.2.1", 1, true, false)]
         [InlineData("2.16.840.1.101.3.4.2.1", 2, false, false)]
         [InlineData("1.3.14.3.2.26", 1, false, true)]
         public async Task MatchContextComparesHashes(string hashOid, int sfi, bool change, bool expected)

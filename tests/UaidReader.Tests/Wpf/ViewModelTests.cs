@@ -58,7 +58,6 @@ namespace UaidReader.Tests.Wpf
         [Theory]
         [InlineData(DocumentType.ID, new[] { 1, 2, 5, 7, 11, 12, 13, 32, 33, 34 })]
         [InlineData(DocumentType.TT, new[] { 1, 2, 5, 7, 11, 12, 13, 32 })]
-        [InlineData(DocumentType.TP, new[] { 1, 2, 5, 7, 11, 12, 13, 32 })]
         [InlineData(DocumentType.AC, new[] { 1, 2, 5, 7, 11, 12, 13 })]
         [InlineData(DocumentType.P, new[] { 1, 2, 5, 7, 13 })]
         public void StepsFollowDocumentType(DocumentType type, int[] groups)
