@@ -6,7 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
+using Asn1;
 using BSI.Abstraction;
 using Org.BouncyCastle.Math;
 
@@ -54,16 +54,15 @@ namespace CardMaker
         {
             this.encoded = encoded;
             this.privateKey = privateKey;
-            var body = Der.Find(Der.Find(encoded, 0x7F21), 0x7F4E);
-            IssuerId = Encoding.ASCII.GetString(Der.Find(body, 0x42));
-            SubjectId = Encoding.ASCII.GetString(Der.Find(body, 0x5F20));
-            int role = Der.Find(Der.Find(body, 0x7F4C), 0x53)[0] & 0xC0;
-            Type = role == 0xC0 ? CrtType.CV : role == 0x80 ? CrtType.DVOD : role == 0x40 ? CrtType.DVOF : CrtType.IS;
-            EffectiveDate = Date(Der.Find(body, 0x5F25));
-            ExpirationDate = Date(Der.Find(body, 0x5F24));
+            var body = new ParcerContext().Parce<CVCert>(encoded).Info;
+            IssuerId = body.IssuerId;
+            SubjectId = body.SubjectId;
+            var role = body.HolderAuthorization.Authorization;
+            bool dvod = role[CVHolderAuthorization.AUTHORIZATION_IS_ROLE_DVOD_BIT], dvof = role[CVHolderAuthorization.AUTHORIZATION_IS_ROLE_DVOF_BIT];
+            Type = dvod && dvof ? CrtType.CV : dvod ? CrtType.DVOD : dvof ? CrtType.DVOF : CrtType.IS;
+            EffectiveDate = body.EffectiveDate;
+            ExpirationDate = body.ExpirationDate;
         }
-
-        static DateTime Date(byte[] d) => new DateTime(2000 + d[0] * 10 + d[1], d[2] * 10 + d[3], d[4] * 10 + d[5]);
 
         public string IssuerId { get; }
         public string SubjectId { get; }

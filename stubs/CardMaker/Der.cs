@@ -1,4 +1,4 @@
-// Stand-in tool (card maker for the virtual chip): small BER-TLV writer and reader.
+// Stand-in tool (card maker for the virtual chip): small BER-TLV writer.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -40,32 +40,5 @@ namespace CardMaker
             }
             return T(0x06, r.ToArray());
         }
-
-        /// <summary>Top-level elements: tag and contents.</summary>
-        public static List<KeyValuePair<int, byte[]>> Read(byte[] data)
-        {
-            var res = new List<KeyValuePair<int, byte[]>>();
-            int i = 0;
-            while (i < data.Length)
-            {
-                int tag = data[i++];
-                if ((tag & 0x1F) == 0x1F)
-                {
-                    do tag = tag << 8 | data[i]; while ((data[i++] & 0x80) != 0);
-                }
-                int len = data[i++];
-                if (len > 0x80)
-                {
-                    int n = len & 0x7F;
-                    len = 0;
-                    while (n-- > 0) len = len << 8 | data[i++];
-                }
-                res.Add(new KeyValuePair<int, byte[]>(tag, data.Skip(i).Take(len).ToArray()));
-                i += len;
-            }
-            return res;
-        }
-
-        public static byte[] Find(byte[] data, int tag) => Read(data).FirstOrDefault(p => p.Key == tag).Value;
     }
 }
