@@ -11,16 +11,7 @@ namespace CardMaker
         public static byte[] T(int tag, params byte[][] parts)
         {
             var value = parts.SelectMany(p => p).ToArray();
-            var r = new List<byte>();
-            if (tag > 0xFF) r.Add((byte)(tag >> 8));
-            r.Add((byte)tag);
-            int n = value.Length;
-            if (n < 0x80) r.Add((byte)n);
-            else if (n < 0x100) r.AddRange(new byte[] { 0x81, (byte)n });
-            else if (n < 0x10000) r.AddRange(new byte[] { 0x82, (byte)(n >> 8), (byte)n });
-            else r.AddRange(new byte[] { 0x83, (byte)(n >> 16), (byte)(n >> 8), (byte)n });
-            r.AddRange(value);
-            return r.ToArray();
+            return Asn1.Utils.AddTag(tag > 0xFF ? new[] { (byte)(tag >> 8), (byte)tag } : new[] { (byte)tag }, value);
         }
 
         public static byte[] S(string text) => Encoding.UTF8.GetBytes(text ?? "");
