@@ -33,6 +33,12 @@ namespace UaidReader.Tests.Decoder
             Assert.Equal(text.Replace("\r\n", "").Replace("\n", ""), mrz.ToString());
         }
 
+        [Fact]
+        public void BirthDateIsNeverInTheFuture()
+        {
+            Assert.Equal(new DateTime(1945, 8, 12), (DateTime)new MrzModel(Td3.Replace("7408122", "4508122")).BirthDate);
+        }
+
         [Theory]
         [InlineData('1', "ZE184226B<<<<<")]
         [InlineData('0', "")]

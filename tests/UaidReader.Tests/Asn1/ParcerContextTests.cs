@@ -156,6 +156,21 @@ namespace UaidReader.Tests.Decoder
         }
 
         [Fact]
+        public void Dg14ReadsEveryItemOfContentsHandedAtAnOffset()
+        {
+            var set = T("31", T("30", H("06 0A 04007F00070202040202 020102")));
+            var dg = new DataGroup14();
+            ((global::Asn1.Abstraction.IAsn1CustomObject)dg).Parce(Ctx, new byte[20].ConcatArray(set), 20, set.Length);
+            Assert.Equal(AlgInfo.AES, dg.PACE_Alg);
+        }
+
+        [Fact]
+        public void ObjectIdReadsMultiByteArcs()
+        {
+            Assert.Equal(new[] { 1, 2, 840, 113549, 1, 1, 11 }, Ctx.Parce<SecurityInfoItem>(H("30 0B 06 09 2A864886F70D01010B")).OID);
+        }
+
+        [Fact]
         public void CvCertificateDecodesBodyAndSignature()
         {
             var cert = Ctx.Parce<global::Asn1.CVCert>(Cv("010200030301"));

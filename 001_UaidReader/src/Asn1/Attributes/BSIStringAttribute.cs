@@ -177,16 +177,21 @@ namespace Asn1.Attributes
                 for (var offset = pOffset; (offset - pOffset) < length;)
                 {
                     int val = 0;
-                    if (!Asn1.Utils.GetLength(buffer, ref offset, ref val))
+                    // Each arc is base-128, high bit set on all but its last byte: 86 48 gives 840.
+                    do
                     {
-                        value = null;
-                        return false;
-                    }
-                    // The first encoded value packs the first two arcs as 40*X+Y. For example, 04
-                    // gives 0.4, and 2B gives 1.3.
+                        if (offset - pOffset >= length)
+                        {
+                            value = null;
+                            return false;
+                        }
+                        val = (val << 7) | (buffer[offset] & 0x7F);
+                    } while ((buffer[offset++] & 0x80) != 0);
+                    // The first encoded value packs the first two arcs as 40*X+Y (X is at most 2).
+                    // For example, 04 gives 0.4, and 2B gives 1.3.
                     if (res.Count == 0)
                     {
-                        var first = val / 40;
+                        var first = Math.Min(val / 40, 2);
                         res.Add(first);
                         val -= (40 * first);
                     }

@@ -144,14 +144,13 @@ namespace UaidReader.ElementaryFiles
 
         public void Parce(IParcerContext ctx, byte[] buffer, int Offset, int __len)
         {
-            int TagLen = 0, LengthBytes = 0, TagSize = 0;
+            int TagLen = 0, LengthBytes = 0, TagSize = 0, __end = Offset + __len;
             // This first read consumes only the outer tag and length, so that Offset then points
             // at the first SecurityInfo inside.
             GetObject(buffer, ref Offset, ref TagLen, ref LengthBytes, ref TagSize);
 
-            // The loop runs while Offset is less than or equal to __len, comparing an absolute
-            // offset with the length argument.
-            while (Offset <= __len)
+            // The loop runs until Offset reaches the end of the contents it was handed.
+            while (Offset < __end)
             {
                 int __offSzLn = Offset;
                 // This peeks at each item's header through a copy of the offset, so the slice

@@ -72,16 +72,24 @@ namespace UaidReader.Model
     {
         public DateTime Date
         {
-            // Two-digit years use the parser's century rule. Unparseable text gives
-            // DateTime.MinValue.
-            get { return Value.ToDateTimeOrDefault("yyMMdd", DateTime.MinValue); }
+            // Two-digit years use the parser's century rule; a date that must lie in the past
+            // (a birth date) and falls after today is moved back a century. Unparseable text
+            // gives DateTime.MinValue.
+            get
+            {
+                var date = Value.ToDateTimeOrDefault("yyMMdd", DateTime.MinValue);
+                return Past && date > DateTime.Today ? date.AddYears(-100) : date;
+            }
         }
+
+        private readonly bool Past;
 
         public string Value  { get; protected set; }
         public char Crc { get; protected set; }
 
-        public DocumentDate(string strDate)
+        public DocumentDate(string strDate, bool past = false)
         {
+            Past = past;
             if (string.IsNullOrEmpty(strDate)) { throw new ArgumentNullException("strDate"); }
             if (strDate.Length != 7) { throw new ArgumentException("Wrong strDate string."); }
 
@@ -178,7 +186,7 @@ namespace UaidReader.Model
                     Number = new DocumentNumber(MRZReader.Read(textReader, 10));
 
                     Nationality = MRZReader.Read(textReader, 3);
-                    BirthDate = new DocumentDate(MRZReader.Read(textReader, 7));
+                    BirthDate = new DocumentDate(MRZReader.Read(textReader, 7), true);
 
                     type = MRZReader.Read(textReader, 1);
                     switch (type)
@@ -204,7 +212,7 @@ namespace UaidReader.Model
                 Number = new DocumentNumber(MRZReader.Read(textReader, 10));
                 MRZReader.Read(textReader, 15);
 
-                BirthDate = new DocumentDate(MRZReader.Read(textReader, 7));
+                BirthDate = new DocumentDate(MRZReader.Read(textReader, 7), true);
 
                 type = MRZReader.Read(textReader, 1);
                 switch (type)

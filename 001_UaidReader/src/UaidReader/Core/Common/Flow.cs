@@ -51,9 +51,7 @@ namespace UaidReader.Core.Common
     {
       Count = Math.Min(Count, (Data.Length - Offset));
       var arr = new T[Count];
-      // Buffer.BlockCopy counts bytes, not elements, so the copied length matches Count only when
-      // T is one byte wide, as with byte.
-      Buffer.BlockCopy(Data, Offset, arr, 0, Count);
+      Array.Copy(Data, Offset, arr, 0, Count);
       return arr;
     }
   }
