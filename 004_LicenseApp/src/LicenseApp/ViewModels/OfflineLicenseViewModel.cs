@@ -41,7 +41,7 @@ namespace LicenseApp.ViewModels
             CertificateCommand = new Command(OnCertificate);
             // The request is built in the background as soon as the page is created, so OnNext
             // only awaits it. Any exception from GetLicenseKey or GetRegKey surfaces at that
-            // await.
+            // await, where OnNext shows the error.
             request = Task.Run(delegate
             {
                 return new Request
@@ -160,15 +160,16 @@ namespace LicenseApp.ViewModels
         protected override async void OnNext()
         {
             base.IsLoading = true;
-            // Awaiting rethrows any exception raised while the request was being built.
-            Request result = await request;
-            if (!request.IsCompleted)
-            {
-                base.IsLoading = false;
-                return;
-            }
             try
             {
+                // Awaiting rethrows any exception raised while the request was being built; the
+                // catch below shows it.
+                Request result = await request;
+                if (!request.IsCompleted)
+                {
+                    base.IsLoading = false;
+                    return;
+                }
                 // Encryption runs before the dialog, so a failure there shows the error without
                 // ever asking for a path.
                 byte[] data = result.Encrypt();

@@ -41,14 +41,14 @@ namespace LicenseApp.ViewModels
         protected override async void OnNext()
         {
             base.IsLoading = true;
-            Request result = await request;
-            if (!request.IsCompleted)
-            {
-                base.IsLoading = false;
-                return;
-            }
             try
             {
+                Request result = await request;
+                if (!request.IsCompleted)
+                {
+                    base.IsLoading = false;
+                    return;
+                }
                 await activation.ActivateAsync(result);
                 Message.ShowMessage(Resources.ActivationSuccessMessage);
                 // Reached only when ActivateAsync completed without throwing.
