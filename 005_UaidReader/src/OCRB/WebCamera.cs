@@ -30,7 +30,8 @@ namespace UaidReader.OCRB
                     }
                 }
 
-                IsRunning = false;
+                // A loop whose capture a later Start has replaced leaves the new loop's flag alone.
+                if (capture == Capture) IsRunning = false;
             }
         }
 
@@ -69,9 +70,11 @@ namespace UaidReader.OCRB
 
                 if (this.IsRunning)
                 {
+                    // The loop gets the capture opened here, not whatever Capture holds when it runs.
+                    var capture = Capture;
                     Task.Run(() =>
                     {
-                        ImageRead(Capture);
+                        ImageRead(capture);
                     });
                 }
             }

@@ -22,7 +22,7 @@ namespace UaidReader.Tests.Webcam
             "SHEVCHENKO<<OLENA<<<<<<<<<<<<<",
         };
 
-        static string[] Zone(string name) => name == "TD3" ? Td3 : Td1;
+        static string[] Zone(string name) => name == "TD3" ? Td3 : name == "TD1" ? Td1 : new[] { Td1[0], "9001011F3001019UKRAB<<<<<<<<<4", Td1[2] };
 
         /// <summary>
         /// J4: the OCR lines joined as WebCameraWindow joins them, checked, then handed to BAC as
@@ -31,6 +31,7 @@ namespace UaidReader.Tests.Webcam
         [Theory]
         [InlineData("TD3", DocumentType.P, "FE123456<8", "199001010001105")]
         [InlineData("TD1", DocumentType.ID, "0001234565", "<1990010100011<")]
+        [InlineData("TD1 with line 2 data", DocumentType.ID, "0001234565", "<1990010100011<")]
         public void ReadsZoneIntoBacKey(string name, DocumentType type, string number, string optional)
         {
             var mrz = new MRZStringFast(StringExtensions.JoinEx("", Zone(name)));

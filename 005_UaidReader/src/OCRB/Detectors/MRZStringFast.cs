@@ -38,6 +38,11 @@ namespace UaidReader.OCRB.Detectors
         public string Optional { get; private set; }
 
         /// <summary>
+        /// Доп. информация второй строки (кроме паспорта)
+        /// </summary>
+        public string Optional2 { get; private set; }
+
+        /// <summary>
         /// Контрольная сумма
         /// </summary>
         public char Crc { get; protected set; }
@@ -109,10 +114,10 @@ namespace UaidReader.OCRB.Detectors
                     ExpiryDate = new DocumentDate(MRZReader.Read(aa, 7));
 
                     MRZReader.Read(aa, 3);
-                    MRZReader.Read(aa, 11);
+                    Optional2 = MRZReader.Read(aa, 11);
 
-                    // The overall check digit is the character that follows the 14 characters
-                    // skipped just above.
+                    // The overall check digit is the character that follows the nationality and
+                    // the second line's optional data.
                     Crc = MRZReader.Read(aa, 1).LastOrDefault();
                 }
             }
@@ -151,6 +156,7 @@ namespace UaidReader.OCRB.Detectors
                 hash.Update(this.Optional);
                 hash.Update(this.BirthDate.ToString());
                 hash.Update(this.ExpiryDate.ToString());
+                hash.Update(this.Optional2);
 
                 return hash.Final(null) == Crc;
             }
