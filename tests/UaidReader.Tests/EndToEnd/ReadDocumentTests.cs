@@ -154,7 +154,7 @@ namespace UaidReader.Tests.EndToEnd
             Assert.All(signatures, s => Assert.Equal(ValidState.Verified, s.State));
             Assert.Equal(new[] { 1, 2, 5, 7, 11, 12, 13, 0x22 }, Groups(EF_ReaderStatus.Verified));
             Assert.Empty(Groups(EF_ReaderStatus.VerifiedError).Concat(Groups(EF_ReaderStatus.ReadError)));
-            Assert.Equal(new[] { 1, 2, 5, 7, 11, 12, 13, 0x20, 0x21, 0x22 }, steps.Steps.Select(s => s.Id));
+            Assert.Equal(new[] { 0, 1, 2, 5, 7, 11, 12, 13, 0x20, 0x21, 0x22 }, steps.Steps.Select(s => s.Id));
             Assert.All(steps.Steps, s => Assert.Equal(DataGroupStatus.OK, s.Status));
         }
 

@@ -64,10 +64,10 @@ namespace UaidReader.Tests.Wpf
         {
             var fake = new FakeDesktop();
             var vm = new ReaingStepsViewModel(fake, fake);
-            fake.Install(type);
             fake.Authenticated();
-            Assert.Equal(groups.Append(0), vm.Steps.Select(s => s.Id));
-            Assert.Equal(DataGroupStatus.OK, vm.Steps.Last().Status);
+            fake.Install(type);
+            Assert.Equal(groups.Prepend(0), vm.Steps.Select(s => s.Id));
+            Assert.Equal(DataGroupStatus.OK, vm.Steps.First().Status);
         }
 
         [Theory]
@@ -100,7 +100,7 @@ namespace UaidReader.Tests.Wpf
             fake.Status(EF_ReaderStatus.Read, SFI.EF_SOD);
             fake.Status(EF_ReaderStatus.Read, SFI.DataGroup14);
             fake.Status(EF_ReaderStatus.Read, SFI.DataGroup3);
-            Assert.Equal(new[] { 1, 2, 5, 7, 13, 3 }, vm.Steps.Select(s => s.Id));
+            Assert.Equal(new[] { 0, 1, 2, 5, 7, 13, 3 }, vm.Steps.Select(s => s.Id));
         }
 
         [Fact]

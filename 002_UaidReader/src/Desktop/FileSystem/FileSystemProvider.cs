@@ -18,7 +18,7 @@ namespace UaidReader.Desktop.FileSystem
             using (FileStream fs = new FileStream(filePath, FileMode.Open))
             {
                 byte[] buffer = new byte[fs.Length];
-                await fs.ReadAsync(buffer, 0, buffer.Length);
+                await fs.ReadExactlyAsync(buffer, 0, buffer.Length);
 
                 return buffer;
             }

@@ -180,8 +180,8 @@ namespace UaidReader.ui.Controls
         private bool IsSpecial(KeyEventArgs e, out char value)
         {   // <
             value = '\0';
-            // Any key from OemComma upward pressed with Shift gives '<'.
-            if ((e.Key >= Key.OemComma) && ((e.KeyboardDevice.Modifiers & ModifierKeys.Shift) != 0))
+            // The comma key pressed with Shift gives '<'.
+            if ((e.Key == Key.OemComma) && ((e.KeyboardDevice.Modifiers & ModifierKeys.Shift) != 0))
             {
                 value = '<';
                 return true;

@@ -53,7 +53,7 @@ namespace UaidReader.ui.Implementation
             // 2 the sequence of (group number, hash) pairs.
             var root = (DerSequence)Asn1Object.FromStream(content);
 
-            if (root != null && root.Count < 3)
+            if (root == null || root.Count < 3)
             {
                 throw new Exception("Not support current format of SOD.");
             }

@@ -74,6 +74,7 @@ namespace UaidReader.ui.ViewModels
             // The order of this list is the display order.
             var info = new List<IDataGroupInfo>()
             {
+                this.Steps.GetOrCreate(0),
                 this.Steps.GetOrCreate(SFI.DataGroup1),
                 this.Steps.GetOrCreate(SFI.DataGroup2),
                 this.Steps.GetOrCreate(SFI.DataGroup5),
@@ -101,8 +102,8 @@ namespace UaidReader.ui.ViewModels
                 info.Add(this.Steps.GetOrCreate(SFI.DataGroup34));
             }
             
-            // The new list is swapped in with one Invoke. Clear also drops step 0, and a later
-            // authentication event appends it again at the end.
+            // The new list is swapped in with one Invoke. Step 0 stays first, with the status the
+            // authentication gave it.
             this.AppDesktop.Invoke(
                 new Action(
                     delegate ()
@@ -190,7 +191,7 @@ namespace UaidReader.ui.ViewModels
                 new Action(
                     delegate ()
                     {
-                        // GetOrAppend recreates the session step if a rebuild removed it.
+                        // GetOrAppend finds the session step; a rebuild of the list keeps it.
                         this.Steps.GetOrAppend(0).Status = DataGroupStatus.OK;
                     }
                 )
