@@ -94,7 +94,9 @@ namespace UaidReader.ui.SCard
 
         public byte[] Transmit(byte[] sendBuffer)
         {
-            if (phCARD == null) throw new ConnectionTransmitException("Паспорт отсутствует в ридере");
+            // The handle is read once: the polling thread may disconnect the card meanwhile.
+            var card = phCARD;
+            if (card == null) throw new ConnectionTransmitException("Паспорт отсутствует в ридере");
             SCARD_IO_REQUEST sci;
             sci.dwProtocol = activeSCardProtocol;
             // Eight bytes is the size of the protocol control structure of two 32 bit fields.
@@ -105,7 +107,7 @@ namespace UaidReader.ui.SCard
             int outDataLen = 4096;
             byte[] recvBuffer = new byte[outDataLen];
 
-            var res = WinSCardAPIWrapper.SCardTransmit(phCARD, ref sci, sendBuffer, sendBuffer.Length, IntPtr.Zero, recvBuffer, ref outDataLen);
+            var res = WinSCardAPIWrapper.SCardTransmit(card, ref sci, sendBuffer, sendBuffer.Length, IntPtr.Zero, recvBuffer, ref outDataLen);
             if (res == WinErrors.SCARD_S_SUCCESS)
             {
                 byte[] result = new byte[outDataLen];

@@ -27,11 +27,11 @@ namespace UaidReader.ui.Serialization
 		private static PropertyInfo[] GetPropertiesAll(this Type type)
 		{
 			// Public members come from the whole hierarchy, while non-public ones are added per
-			// type while walking base classes, because GetProperties does not return private
-			// members of base types.
+			// type, each where it is declared, while walking base classes, because GetProperties
+			// does not return private members of base types.
 			var infos = new List<PropertyInfo>(type.GetProperties(BindingFlags.Instance | BindingFlags.Public));
 			for (; type != null; type = type.BaseType)
-				infos.AddRange(type.GetProperties(BindingFlags.Instance | BindingFlags.NonPublic));
+				infos.AddRange(type.GetProperties(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
 			return infos.ToArray();
 		}
 
