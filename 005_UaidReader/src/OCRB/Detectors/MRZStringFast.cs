@@ -40,7 +40,7 @@ namespace UaidReader.OCRB.Detectors
         /// <summary>
         /// Доп. информация второй строки (кроме паспорта)
         /// </summary>
-        public string Optional2 { get; private set; }
+        private string Optional2 { get; set; }
 
         /// <summary>
         /// Контрольная сумма
