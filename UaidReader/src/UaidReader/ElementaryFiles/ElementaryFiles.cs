@@ -144,10 +144,10 @@ namespace UaidReader.ElementaryFiles
 
         public void Parce(IParcerContext ctx, byte[] buffer, int Offset, int __len)
         {
-            int TagLen = 0, LengthBytes = 0, TagSize = 0, __end = Offset + __len;
+            int length = 0, tag = 0, @class = 0, __end = Offset + __len;
             // This first read consumes only the outer tag and length, so that Offset then points
             // at the first SecurityInfo inside.
-            GetObject(buffer, ref Offset, ref TagLen, ref LengthBytes, ref TagSize);
+            GetObject(buffer, ref Offset, ref length, ref tag, ref @class);
 
             // The loop runs until Offset reaches the end of the contents it was handed.
             while (Offset < __end)
@@ -155,14 +155,14 @@ namespace UaidReader.ElementaryFiles
                 int __offSzLn = Offset;
                 // This peeks at each item's header through a copy of the offset, so the slice
                 // passed on below covers the tag, the length bytes and the contents.
-                GetObject(buffer, ref __offSzLn, ref TagLen, ref LengthBytes, ref TagSize);
-                SecurityInfoItem item = ctx.Parce<SecurityInfoItem>(buffer.TakeArray(Offset, __offSzLn - Offset + TagLen));
+                GetObject(buffer, ref __offSzLn, ref length, ref tag, ref @class);
+                SecurityInfoItem item = ctx.Parce<SecurityInfoItem>(buffer.TakeArray(Offset, __offSzLn - Offset + length));
                 // A null result from parsing is skipped, so one item that cannot be read does not
                 // stop the items after it.
                 if (item != null) __parceItem(item);
                 // This moves to the end of the current item: the header end plus the content
                 // length.
-                Offset = __offSzLn + TagLen;
+                Offset = __offSzLn + length;
             }
         }
     }
@@ -366,20 +366,20 @@ namespace UaidReader.ElementaryFiles
                 value.Divide("<<", out _namesv, out _namesn);
                 if (!string.IsNullOrWhiteSpace(_namesv))
                 {
-                    string _fname, _lname;
+                    string _lname, _fname;
 
-                    _namesv.Divide("<", out _fname, out _lname);
+                    _namesv.Divide("<", out _lname, out _fname);
                     // The text before "<" goes to LastName and the text after it to FirstName.
-                    FirstNameNative = _lname;
-                    LastNameNative = _fname;
+                    FirstNameNative = _fname;
+                    LastNameNative = _lname;
                 }
                 if (!string.IsNullOrWhiteSpace(_namesn))
                 {
-                    string _fname, _lname;
+                    string _lname, _fname;
 
-                    _namesn.Divide("<", out _fname, out _lname);
-                    FirstNameEng = _lname;
-                    LastNameEng = _fname;
+                    _namesn.Divide("<", out _lname, out _fname);
+                    FirstNameEng = _fname;
+                    LastNameEng = _lname;
                 }
             }
         }

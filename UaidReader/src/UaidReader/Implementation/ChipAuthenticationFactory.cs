@@ -28,9 +28,8 @@ namespace UaidReader.Implementation
 			{
 				var publicKey = dh.GenerateKey();
 				// Keeps the first half of the key after its leading byte. For a 65-byte point,
-				// TakeArray(1, 32) takes bytes 1..32, which look like the X coordinate if
-				// TakeArray takes (start, count).
-				cookies[2] = publicKey.TakeArray(1, publicKey.Length / 2); // record
+				// TakeArray(1, 32) takes bytes 1..32, the X coordinate.
+				cookies[MrtdContext.COOKIES_INDEX_CA_PK_PCD] = publicKey.TakeArray(1, publicKey.Length / 2); // record
 				var data = Asn1.Utils.AddTag(0x7C, Asn1.Utils.AddTag(0x80, publicKey));
 				var pkResult = await context.TransmitAsync(new Apdu.ApduCommand(0x00, 0x86, 0x00, 0x00, data));
 				if (!pkResult.IsOk) throw new Exception("CA. Send public key");
@@ -40,11 +39,10 @@ namespace UaidReader.Implementation
 
 				// Only a CryptApduContext yields a session. Any other context falls through to the
 				// throw after the key has already been sent.
-				if (context is CryptApduContext)
+				if (context is CryptApduContext cryptContext)
 				{
-					// 16 is passed with the shared secret, likely the AES key length in bytes (128
-					// bits).
-					return new AESSessionContext(((CryptApduContext)context).InternalContext, 16, sharedSecret);
+					// 16 is the AES key length in bytes (128 bits).
+					return new AESSessionContext(cryptContext.InternalContext, 16, sharedSecret);
 				}
 			}
 			throw new Exception("CA. unsupported algorithm");
@@ -60,7 +58,7 @@ namespace UaidReader.Implementation
 			using (var dh = Crypto.CreateECDH())
 			{
 				var publicKey = dh.GenerateKey();
-				cookies[2] = publicKey.TakeArray(1, publicKey.Length / 2); // record
+				cookies[MrtdContext.COOKIES_INDEX_CA_PK_PCD] = publicKey.TakeArray(1, publicKey.Length / 2); // record
 				var data = Asn1.Utils.AddTag(0x7C, Asn1.Utils.AddTag(0x80, publicKey));
 				var pkResult = await context.TransmitAsync(new Apdu.ApduCommand(0x00, 0x86, 0x00, 0x00, data));
 				if (!pkResult.IsOk) throw new Exception("CA. Send public key");
@@ -68,9 +66,9 @@ namespace UaidReader.Implementation
 				// Step 3
 				var sharedSecret = dh.Compute(pubkey);
 
-				if (context is CryptApduContext)
+				if (context is CryptApduContext cryptContext)
 				{
-					return new TripleDESSessionContext(((CryptApduContext)context).InternalContext, sharedSecret);
+					return new TripleDESSessionContext(cryptContext.InternalContext, sharedSecret);
 				}
 			}
 			throw new Exception("CA. unsupported algorithm");
@@ -85,7 +83,7 @@ namespace UaidReader.Implementation
 				{
 					// The DH path records a SHA-1 hash of the full public key, not a slice as the
 					// ECDH paths do.
-					cookies[2] = sha1.ComputeHash(publicKey); // record
+					cookies[MrtdContext.COOKIES_INDEX_CA_PK_PCD] = sha1.ComputeHash(publicKey); // record
 				}
 				var data = Asn1.Utils.AddTag(0x91, publicKey);
 				// DH sends its key in the set-up command itself (0xA6 with tag 0x91), so there is
@@ -96,9 +94,9 @@ namespace UaidReader.Implementation
 				// Compute
 				var sharedSecret = dh.Compute(pubkey);
 
-				if (context is CryptApduContext)
+				if (context is CryptApduContext cryptContext)
 				{
-					return new TripleDESSessionContext(((CryptApduContext)context).InternalContext, sharedSecret);
+					return new TripleDESSessionContext(cryptContext.InternalContext, sharedSecret);
 				}
 			}
 			throw new Exception("CA. unsupported algorithm");
@@ -106,26 +104,26 @@ namespace UaidReader.Implementation
 
 		/// <summary>
 		/// Dispatches on key type and cipher. ECDH supports AES or 3DES, DH supports 3DES only.
-		/// Every other pair throws. Writes cookies[2], overwriting any earlier value.
+		/// Every other pair throws. Writes the COOKIES_INDEX_CA_PK_PCD cookie, overwriting any earlier value.
 		/// </summary>
-		public async static Task<IApduContext> CreateSession(IApduContext context, KeyInfo ki, AlgInfo ai, byte[] pubkey, Dictionary<int, byte[]> cookies)
+		public async static Task<IApduContext> CreateSession(IApduContext context, KeyInfo keyInfo, AlgInfo algInfo, byte[] pubkey, Dictionary<int, byte[]> cookies)
 		{
-			if (ki == KeyInfo.ECDH)
+			if (keyInfo == KeyInfo.ECDH)
 			{
-				if (ai == AlgInfo.AES) //ECDH, AES
+				if (algInfo == AlgInfo.AES) //ECDH, AES
 				{
 					LogHelper.Log("[MrtdContext][ChipAuthenticationAsync]CreateSessionECDH_AES(context, pubkey, cookies)");
 					return await CreateSessionECDH_AES(context, pubkey, cookies);
 				}
-				else if (ai == AlgInfo.TripleDES) //ECDH, 3DES
+				else if (algInfo == AlgInfo.TripleDES) //ECDH, 3DES
 				{
 					LogHelper.Log("[MrtdContext][ChipAuthenticationAsync]CreateSessionECDH_3DES(context, pubkey, cookies)");
 					return await CreateSessionECDH_3DES(context, pubkey, cookies);
 				}
 			}
-			else if (ki == KeyInfo.DH)
+			else if (keyInfo == KeyInfo.DH)
 			{
-				if (ai == AlgInfo.TripleDES) //DH, 3DES
+				if (algInfo == AlgInfo.TripleDES) //DH, 3DES
 				{
 					LogHelper.Log("[MrtdContext][ChipAuthenticationAsync]CreateSessionDH_3DES(context, data, cookies)");
 					// Only the DH path strips the outer tag from the chip key before computing.

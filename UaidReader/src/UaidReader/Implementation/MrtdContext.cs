@@ -28,7 +28,7 @@ namespace UaidReader.Implementation
 
 		public const int COOKIES_INDEX_DOCNUMBER = 0x0;
 		public const int COOKIES_INDEX_PACE_PK_PICC = 0x1;
-		public const int COOKIES_INDEX_CA_PK_PICC = 0x2;
+		public const int COOKIES_INDEX_CA_PK_PCD = 0x2;
 
 		IApduContext ApduContext;
 
@@ -38,7 +38,7 @@ namespace UaidReader.Implementation
 
 		readonly IStorage BSIStorage;
 
-		static readonly List<int> IsVerifyDataGroups;
+		static readonly List<int> VerifiedDataGroups;
 
 		public MrtdContext(IApduContext apduContext, IParcerContext parcer, IVerificationContext verificationContext, IStorage bsi)
 		{
@@ -156,9 +156,9 @@ namespace UaidReader.Implementation
 
 		private async Task VerifyDataGroupAsync(int sfi, byte[] buffer)
 		{
-			// Only data groups in IsVerifyDataGroups are checked against the security object. Any
+			// Only data groups in VerifiedDataGroups are checked against the security object. Any
 			// other file passes through unchecked.
-			if (IsVerifyDataGroups.Contains(sfi))
+			if (VerifiedDataGroups.Contains(sfi))
 			{
 				ReadingStatus?.Invoke(this, new MrtdReaderStatusEventArgs(EF_ReaderStatus.Verification, sfi, String.Empty));
 
@@ -504,13 +504,13 @@ namespace UaidReader.Implementation
 
 				Marriages values = new Marriages();
 				int i = 0;
-				IEnumerable<byte[]> res = await GetEFGroupsAsync(SFI.DataGroup33);
-				if (res == null)
+				IEnumerable<byte[]> records = await GetEFGroupsAsync(SFI.DataGroup33);
+				if (records == null)
 				{
 					return;
 				}
 
-				foreach (var buffer in res)
+				foreach (var buffer in records)
 				{
 					await FileSystem.EF_dump($"ed.dg33.{i}.dat", buffer);
 
@@ -564,13 +564,13 @@ namespace UaidReader.Implementation
 
 				Registrations values = new Registrations();
 				int i = 0;
-				IEnumerable<byte[]> ress = await GetEFGroupsAsync(SFI.DataGroup32);
-				if (ress == null)
+				IEnumerable<byte[]> records = await GetEFGroupsAsync(SFI.DataGroup32);
+				if (records == null)
 				{
 					return;
 				}
 
-				foreach (var buffer in ress)
+				foreach (var buffer in records)
 				{
 					await FileSystem.EF_dump($"d.dg32.{i}.dat", buffer);
 
@@ -713,16 +713,16 @@ namespace UaidReader.Implementation
 			{
 				LogHelper.Log("[MrtdContext][TerminalAuthenticationAsync]Read cvcaId");
 
-				using (EFResponse res14 = await ReadEFAsync(SFI.EF_CVCA))
+				using (EFResponse resCvca = await ReadEFAsync(SFI.EF_CVCA))
 				{
-					if (res14.IsOk)
+					if (resCvca.IsOk)
 					{
 						try
 						{
-							await FileSystem.EF_dump("ed.cvcaId.dat", res14.Data);
+							await FileSystem.EF_dump("ed.cvcaId.dat", resCvca.Data);
 							LogHelper.Log("[MrtdContext][TerminalAuthenticationAsync]foreach cvcaIds");
 
-							var cvcaIds = Asn1.BSI.Utils.ParceCVCertId(res14.Data);
+							var cvcaIds = Asn1.BSI.Utils.ParceCVCertId(resCvca.Data);
 							for (int i = 0; i < cvcaIds.Length; i++)
 							{
 								var cvcaId = cvcaIds[i];
@@ -741,7 +741,7 @@ namespace UaidReader.Implementation
 						}
 						catch (Exception exc)
 						{
-							LogHelper.Log("Error while reading cvcaId {0} \n\t\t Message: ( {1} )", exc, res14.Data.ToHex());
+							LogHelper.Log("Error while reading cvcaId {0} \n\t\t Message: ( {1} )", exc, resCvca.Data.ToHex());
 						}
 					}
 				}
@@ -792,15 +792,15 @@ namespace UaidReader.Implementation
 											Fingerprints prints = new Fingerprints();
 											// Only the first four templates are read. A null slot
 											// is skipped rather than ending the loop.
-											foreach (TemplateBIO biometricInformationTemplates in new TemplateBIO[] { dg.Images.Image0, dg.Images.Image1, dg.Images.Image2, dg.Images.Image3 })
+											foreach (TemplateBIO template in new TemplateBIO[] { dg.Images.Image0, dg.Images.Image1, dg.Images.Image2, dg.Images.Image3 })
 											{
-												if (biometricInformationTemplates != null)
+												if (template != null)
 												{
 													// Like DG2, each fingerprint template loses its
 													// first 46 bytes. A template with no Data adds
 													// nothing, so the list can hold fewer than four
 													// entries.
-													byte[] buffer = biometricInformationTemplates.Data?.Skip(46)?.ToArray();
+													byte[] buffer = template.Data?.Skip(46)?.ToArray();
 
 													if (buffer != null)
 													{
@@ -848,7 +848,7 @@ namespace UaidReader.Implementation
 				{
 					await FileSystem.EF_dump("ed.com.dat", response.Data);
 
-					var efCom = Asn1Parcer.Parce<EfCom>(response.Data);
+					Asn1Parcer.Parce<EfCom>(response.Data);
 				}
 				else
 				{
@@ -939,9 +939,9 @@ namespace UaidReader.Implementation
 				{
 					await FileSystem.EF_dump("ed.dstu.dat", response.Data);
 
-					DataGroup13 lds_ext_param = Asn1Parcer.Parce<DataGroup13>(response.Data);
+					DataGroup13 dg13 = Asn1Parcer.Parce<DataGroup13>(response.Data);
 
-					ISignatureInformation ldsSignature = await VerificationContext.LoadDstuAsync(lds_ext_param.CMS);
+					ISignatureInformation ldsSignature = await VerificationContext.LoadDstuAsync(dg13.CMS);
 
 					IDSTUInfo info = document as IDSTUInfo;
 
@@ -1085,7 +1085,7 @@ namespace UaidReader.Implementation
 			list.Add(SFI.DataGroup32);
 			list.Add(SFI.DataGroup33);
 			list.Add(SFI.DataGroup34);
-			IsVerifyDataGroups = list;
+			VerifiedDataGroups = list;
 		}
 	}
 }

@@ -59,7 +59,7 @@ namespace UaidReader.Implementation
             }
 
             byte[] idPicc = cookies.ContainsKey(MrtdContext.COOKIES_INDEX_PACE_PK_PICC) ? cookies[MrtdContext.COOKIES_INDEX_PACE_PK_PICC] : cookies[MrtdContext.COOKIES_INDEX_DOCNUMBER];
-            cookies.TryGetValue(MrtdContext.COOKIES_INDEX_CA_PK_PICC, out byte[] pkPcd);
+            cookies.TryGetValue(MrtdContext.COOKIES_INDEX_CA_PK_PCD, out byte[] pkPcd);
             byte[] signature = storage.Sign(terminal, idPicc.ConcatArray(challenge.Data, pkPcd));
 
             return (await context.TransmitAsync(new ApduCommand(0x00, 0x82, 0x00, 0x00, signature))).IsOk;
