@@ -163,8 +163,8 @@ namespace Asn1
         {
             var offset = 0;
             var length = 0;
-            int pTag = 0, pClass = 0;
-            if (GetObject(buffer, ref offset, ref length, ref pTag, ref pClass))
+            int tag = 0, @class = 0;
+            if (GetObject(buffer, ref offset, ref length, ref tag, ref @class))
             {
                 return _ArrayTake(buffer, offset, length);
             }

@@ -16,8 +16,7 @@ namespace UaidReader
             {
                 if (item is T)
                 {
-                    var tmp = (T)item;
-                    result.Add(tmp);
+                    result.Add((T)item);
                 }
             }
             return result.ToArray();

@@ -29,8 +29,7 @@ namespace UaidReader
         public static async Task<byte[]> GetFileBufferAsync(string filePath)
         {
             // With no provider, this awaits null and throws NullReferenceException.
-            var result = await Provider?.GetFileBufferAsync(filePath);
-            return result;
+            return await Provider?.GetFileBufferAsync(filePath);
         }
     }
 }

@@ -140,9 +140,9 @@ namespace Asn1.Attributes
             // included in this reversal.
             if (TypeInfo == typeof(System.Collections.BitArray))
             {
-                var tmp = new System.Collections.BitArray(buffer.TakeArray(offset, length)).ToArray<bool>();
-                Array.Reverse(tmp);
-                value = new System.Collections.BitArray(tmp);
+                var bits = new System.Collections.BitArray(buffer.TakeArray(offset, length)).ToArray<bool>();
+                Array.Reverse(bits);
+                value = new System.Collections.BitArray(bits);
                 return true;
             }
 

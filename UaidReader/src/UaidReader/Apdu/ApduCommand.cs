@@ -35,10 +35,10 @@ namespace UaidReader.Apdu
                 throw new Exception("E_APDU_COMMAND");
             }
 
-            Cla = buffer[0];
-            Ins = buffer[1];
-            P1 = buffer[2];
-            P2 = buffer[3];
+            Cla = buffer[APDU_OFFSET_CLA];
+            Ins = buffer[APDU_OFFSET_INS];
+            P1 = buffer[APDU_OFFSET_P1];
+            P2 = buffer[APDU_OFFSET_P2];
 
             //Case 2 - заголовок и Le
             if (buffer.Length == 5)
@@ -51,14 +51,14 @@ namespace UaidReader.Apdu
             {
                 // With more than five bytes, the fifth byte is a short Lc. Data is cut to at most
                 // Lc bytes, and a byte after the data, if present, is taken as Le.
-                int lenght = buffer[APDU_OFFSET_LC];
-                Data = buffer.Skip(5).Take(lenght).ToArray();
+                int lc = buffer[APDU_OFFSET_LC];
+                Data = buffer.Skip(5).Take(lc).ToArray();
 
-                int test = 5 + lenght;
+                int leOffset = 5 + lc;
 
-                if (buffer.Length > test)
+                if (buffer.Length > leOffset)
                 {
-                    Le = buffer[test];
+                    Le = buffer[leOffset];
                 }
             }
         }

@@ -23,23 +23,23 @@ namespace UaidReader.Core
       {
         foreach (var c in str)
         {
-          int wrd;
+          int value;
           if (IntExtensions.InBetween(c, '0', '9'))
           {
-            wrd = (c - '0');
-            wrd *= MRZHash.WeightIndicator[IdxWeightIndicator++ % (MRZHash.WeightIndicator.Length)];
+            value = (c - '0');
+            value *= MRZHash.WeightIndicator[IdxWeightIndicator++ % (MRZHash.WeightIndicator.Length)];
           }
           else if (IntExtensions.InBetween(c, 'A', 'Z'))
           {
             // Letters count 10 to 35: 'A' is 10, 'Z' is 35.
-            wrd = (c - 'A') + 10;
-            wrd *= MRZHash.WeightIndicator[IdxWeightIndicator++ % (MRZHash.WeightIndicator.Length)];
+            value = (c - 'A') + 10;
+            value *= MRZHash.WeightIndicator[IdxWeightIndicator++ % (MRZHash.WeightIndicator.Length)];
           }
           else if (c == '<')
           {
             // A filler '<' adds zero but still uses up one weight slot, so the weights of later
             // characters stay aligned.
-            wrd = 0;
+            value = 0;
             ++IdxWeightIndicator;
           }
           else
@@ -47,7 +47,7 @@ namespace UaidReader.Core
             // Lowercase letters, spaces and any other character abort the whole computation.
             throw new Exception("error char");
           }
-          Sum += wrd;
+          Sum += value;
         }
       }
     }

@@ -14,10 +14,10 @@ namespace UaidReader.Extensions
         /// </summary>
         public static byte[] AlingArray(this byte[] self, int Length, bool isEnd = false)
         {
-            byte[] bNEW = new byte[Length];
-            if (isEnd) Buffer.BlockCopy(self, Math.Max(0, self.Length - Length), bNEW, Math.Max(0, Length - self.Length), Math.Min(self.Length, Length));
-            else Buffer.BlockCopy(self, 0, bNEW, 0, Math.Min(self.Length, Length));
-            return bNEW;
+            byte[] result = new byte[Length];
+            if (isEnd) Buffer.BlockCopy(self, Math.Max(0, self.Length - Length), result, Math.Max(0, Length - self.Length), Math.Min(self.Length, Length));
+            else Buffer.BlockCopy(self, 0, result, 0, Math.Min(self.Length, Length));
+            return result;
         }
 
         /// <summary>
@@ -26,18 +26,18 @@ namespace UaidReader.Extensions
         /// </summary>
         public static byte[] TakeArray(this byte[] self, int Offset, int Length)
         {
-            byte[] bNEW = new byte[Length];
-            Buffer.BlockCopy(self, Offset, bNEW, 0, Length);
-            return bNEW;
+            byte[] result = new byte[Length];
+            Buffer.BlockCopy(self, Offset, result, 0, Length);
+            return result;
         }
         public static byte[] ConcatArray(this byte[] self, params byte[][] arrays)
         {
             // Null arrays are skipped, but a null self throws.
-            IEnumerable<byte[]> alr = arrays.Where(x => x != null);
-            byte[] ret = new byte[alr.Select(x => x.Length).Sum() + self.Length];
+            IEnumerable<byte[]> nonNull = arrays.Where(x => x != null);
+            byte[] ret = new byte[nonNull.Select(x => x.Length).Sum() + self.Length];
             Buffer.BlockCopy(self, 0, ret, 0, self.Length);
             int posDst = self.Length;
-            foreach (byte[] a in alr)
+            foreach (byte[] a in nonNull)
             {
                 Buffer.BlockCopy(a, 0, ret, posDst, a.Length);
                 posDst += a.Length;

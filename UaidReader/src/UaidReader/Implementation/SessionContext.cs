@@ -234,6 +234,6 @@ namespace UaidReader.Implementation
         protected override int BlockSize => 16;
         protected override byte[] Encrypt(byte[] data) => Aes(true, KeyEnc, Iv, data);
         protected override byte[] Decrypt(byte[] data) => Aes(false, KeyEnc, Iv, data);
-        protected override byte[] Mac(byte[] data) => CMac(KeyMac, Pad(data, 16));
+        protected override byte[] Mac(byte[] data) => CMac(KeyMac, Pad(data, BlockSize));
     }
 }

@@ -135,7 +135,7 @@ namespace UaidReader.Model
             // Line breaks are removed, so fields are read by position from one continuous string.
             FullMrz = mrzString.Trim().Replace("\r\n", "").Replace("\n", "");
 
-            string[] tmp;
+            string[] names;
             using (var textReader = new StringReader(FullMrz))
             {
                 // The first two characters select the layout; any other prefix is rejected.
@@ -167,18 +167,18 @@ namespace UaidReader.Model
                 // nationality, birth date, sex, expiry date and a 15-character optional field.
                 if (DocType == DocumentType.P)
                 {
-                    tmp = MRZReader.Read(textReader, 39)?
+                    names = MRZReader.Read(textReader, 39)?
                            .Split(new[] { '<' }, StringSplitOptions.RemoveEmptyEntries);
 
-                    if (tmp != null && tmp.Length != 0)
+                    if (names != null && names.Length != 0)
                     {
-                        LastName = tmp[0];
-                        if (tmp.Length > 1)
+                        LastName = names[0];
+                        if (names.Length > 1)
                         {
-                            FirstName = tmp[1];
-                            if (tmp.Length > 2)
+                            FirstName = names[1];
+                            if (names.Length > 2)
                             {
-                                MiddleName = tmp[2];
+                                MiddleName = names[2];
                             }
                         }
                     }
@@ -235,17 +235,17 @@ namespace UaidReader.Model
 
                 // Split on '<' with empty entries removed, so a "<<" separator and single '<'
                 // fillers both split names. The order is last, first, then middle name.
-                tmp = textReader.ReadLine()?
+                names = textReader.ReadLine()?
                        .Split(new[] { '<' }, StringSplitOptions.RemoveEmptyEntries);
-                if (tmp != null && tmp.Length != 0)
+                if (names != null && names.Length != 0)
                 {
-                    LastName = tmp[0];
-                    if (tmp.Length > 1)
+                    LastName = names[0];
+                    if (names.Length > 1)
                     {
-                        FirstName = tmp[1];
-                        if (tmp.Length > 2)
+                        FirstName = names[1];
+                        if (names.Length > 2)
                         {
-                            MiddleName = tmp[2];
+                            MiddleName = names[2];
                         }
                     }
                 }

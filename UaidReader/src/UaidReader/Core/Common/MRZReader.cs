@@ -12,7 +12,7 @@ namespace UaidReader.Core.Common
     public static string Read(this StringReader reader, int count)
     {
       char[] buff = new char[count];
-      count = reader.Read(buff, 0, count);
+      reader.Read(buff, 0, count);
       return new string(buff);
     }
 
@@ -22,7 +22,7 @@ namespace UaidReader.Core.Common
     public async static Task<string> ReadAsync(this StringReader reader, int count)
     {
       char[] buff = new char[count];
-      count = await reader.ReadAsync(buff, 0, count);
+      await reader.ReadAsync(buff, 0, count);
       return new string(buff);
     }
   }
