@@ -19,8 +19,7 @@ namespace UaidReader.Styles
         public static IntPtr GetWindowHandle(this Window window)
         {
             // Handle is zero until the window's native source exists.
-            var helper = new WindowInteropHelper(window);
-            return helper.Handle;
+            return new WindowInteropHelper(window).Handle;
         }
     }
 }

@@ -19,9 +19,8 @@ namespace UaidReader
         public static Task EF_dump(string name, byte[] buffer)
         {
             LogHelper.Log("222222222222");
-            // The dump task is not awaited, so this returns before writing completes, and write
-            // errors are not observed here.
-            Provider?.EF_DumpAsync(name, buffer);
+            // The provider writes the dump before this returns; a failed write is not reported.
+            Provider?.EF_Dump(name, buffer);
             LogHelper.Log("3333333333333");
             return Task.FromResult(true);
         }

@@ -14,18 +14,18 @@ namespace UaidReader.Desktop.Converters
         /// </summary>
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            string rez = string.Empty;
+            string result = string.Empty;
 
             if (values.Count() == 2 && values[0] != DependencyProperty.UnsetValue && values[1] != DependencyProperty.UnsetValue && values[1] is System.DateTime)
             {
-                rez = $"{values[0]}";
+                result = $"{values[0]}";
                 // DateTime.MinValue means no change date, so only the value line is shown.
                 if ((DateTime)values[1] != DateTime.MinValue)
                 {
-                    rez += "\nДата внесення змін: " + ((DateTime)values[1]).ToString("dd MM yyyy");
+                    result += "\nДата внесення змін: " + ((DateTime)values[1]).ToString("dd MM yyyy");
                 }
             }
-            return rez;
+            return result;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

@@ -25,7 +25,7 @@ namespace UaidReader.Desktop.FileSystem
             
         }
 
-        public bool SaveDataToFileAsync(string filePath, byte[] buffer, DataFormat format)
+        public bool SaveDataToFile(string filePath, byte[] buffer, DataFormat format)
         {
             // An empty buffer is not written and reports false, as does any I/O failure caught
             // below.
@@ -34,8 +34,8 @@ namespace UaidReader.Desktop.FileSystem
 
             try
             {
-                using (FileStream fl = new FileStream(filePath, System.IO.FileMode.Create))
-                using (StreamWriter writer = new StreamWriter(fl))
+                using (FileStream stream = new FileStream(filePath, System.IO.FileMode.Create))
+                using (StreamWriter writer = new StreamWriter(stream))
                 {
                     // Bytes become uppercase hex pairs separated by spaces on one line, e.g.
                     // {0x0A, 0xFF} gives "0A FF".
@@ -68,14 +68,14 @@ namespace UaidReader.Desktop.FileSystem
         /// The first dump picks a folder, and later dumps reuse it until DumpNewFolder is called.
         /// The name is appended directly, so it must be a plain file name.
         /// </summary>
-        public void EF_DumpAsync(string name, byte[] buffer)
+        public void EF_Dump(string name, byte[] buffer)
         {
             if (String.IsNullOrWhiteSpace(this.DumpFolder))
             {
                 this.DumpNewFolder();
             }
 
-            this.SaveDataToFileAsync($"{this.DumpFolder}{name}", buffer, DataFormat.Hex);
+            this.SaveDataToFile($"{this.DumpFolder}{name}", buffer, DataFormat.Hex);
         }
 
 #endregion

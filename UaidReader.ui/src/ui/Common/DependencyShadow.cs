@@ -13,12 +13,12 @@ namespace UaidReader.ui.Common
 		/// Returns the active window, or MainWindow when none is active. SingleOrDefault throws if
 		/// more than one window is active.
 		/// </summary>
-		public static Window TopAction {
+		public static Window ActiveWindow {
 			get {
-				Window W = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive);
-				if(W == null)
-					W = Application.Current.MainWindow;
-				return W;
+				Window window = Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive);
+				if(window == null)
+					window = Application.Current.MainWindow;
+				return window;
 			}
 		}
 	}

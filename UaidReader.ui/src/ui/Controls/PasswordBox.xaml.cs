@@ -10,11 +10,11 @@ namespace UaidReader.ui.Controls
     {
         public FrameworkElement NextFocus
         {
-            get { return (FrameworkElement)GetValue(NextFocusElementProperty); }
-            set { SetValue(NextFocusElementProperty, value); }
+            get { return (FrameworkElement)GetValue(NextFocusProperty); }
+            set { SetValue(NextFocusProperty, value); }
         }
 
-        private static readonly System.Windows.DependencyProperty NextFocusElementProperty =
+        private static readonly System.Windows.DependencyProperty NextFocusProperty =
             DependencyProperty.Register("NextFocus", typeof(FrameworkElement), typeof(PasswordBox), 
                 new FrameworkPropertyMetadata(null, OnNextFocusChanged));
         private static void OnNextFocusChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)

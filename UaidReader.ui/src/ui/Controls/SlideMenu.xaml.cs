@@ -70,12 +70,12 @@ namespace UaidReader.ui.Controls
 
 		private void SetupVisual()
 		{
-			var v = Visual as FrameworkElement;
+			var element = Visual as FrameworkElement;
 			// Only FrameworkElement visuals are mirrored. Any other Visual leaves the backdrop
 			// unchanged.
-			if ( v != null ) {
-				m_surrogateVisualBrush.Visual = v;
-				bglasser.Background = m_directVisualBrush; 
+			if ( element != null ) {
+				m_surrogateVisualBrush.Visual = element;
+				backdrop.Background = m_directVisualBrush; 
 			}
 		}
 
@@ -96,12 +96,12 @@ namespace UaidReader.ui.Controls
 		}
 
 
-		public static readonly DependencyProperty MenuItemsProperty =
+		public static readonly DependencyProperty ItemsProperty =
 			DependencyProperty.Register("Items", typeof(MenuItems), typeof(SlideMenu));
 
 		public MenuItems Items { 
-			get { return (MenuItems)GetValue(MenuItemsProperty); }
-			set { SetValue(MenuItemsProperty, value); }
+			get { return (MenuItems)GetValue(ItemsProperty); }
+			set { SetValue(ItemsProperty, value); }
 		}
 
 		public Transform ContentTransform {
@@ -124,7 +124,7 @@ namespace UaidReader.ui.Controls
 			}
 			// This is 2^31-1 = 2147483647 pixels. It stretches the transparent column over the
 			// rest of the window, so a click outside the menu hides it.
-			substrate.Width = new GridLength(Math.Pow(2,31)-1);
+			substrate.Width = new GridLength(int.MaxValue);
 		}
 
 		private void Hide()
@@ -205,10 +205,10 @@ namespace UaidReader.ui.Controls
 		{ 
 			State = MenuState.Hidden;
 			ReleaseMouseCapture();
-			var menu = sender as Button;
-			if ( menu != null ) {
-				var m = menu.DataContext as MenuButton;
-				if ( m != null ) m.DoClick();
+			var button = sender as Button;
+			if ( button != null ) {
+				var menuButton = button.DataContext as MenuButton;
+				if ( menuButton != null ) menuButton.DoClick();
 			}
 		}
 

@@ -66,7 +66,7 @@ namespace UaidReader.ui.Controls
                     // check.
                     if (e.SourceDataObject.GetDataPresent(DataFormats.UnicodeText, true))
                     {
-                        _do_paste((e.SourceDataObject.GetData(DataFormats.UnicodeText) as string).ToUpper().ToCharArray());
+                        PasteChars((e.SourceDataObject.GetData(DataFormats.UnicodeText) as string).ToUpper().ToCharArray());
                     }
                     // The command is always cancelled, so the TextBox never inserts pasted text
                     // itself.
@@ -81,7 +81,7 @@ namespace UaidReader.ui.Controls
         /// "X12" into a digit cell beeps for 'X', stores '1' and passes "2" on. Anything left over
         /// when there is no next TextChar is dropped.
         /// </summary>
-        public void _do_paste(char[] chars)
+        public void PasteChars(char[] chars)
         {
             if (chars.Length > 0)
             {
@@ -94,13 +94,13 @@ namespace UaidReader.ui.Controls
                     if (NextFocusElement is TextChar next_text_char)
                     {
                         next_text_char.Focus();
-                        next_text_char._do_paste(chars.Skip(1).ToArray());
+                        next_text_char.PasteChars(chars.Skip(1).ToArray());
                     }
                 }
                 else
                 {
                     System.Media.SystemSounds.Beep.Play();
-                    _do_paste(chars.Skip(1).ToArray());
+                    PasteChars(chars.Skip(1).ToArray());
                 }
             }
         }

@@ -30,21 +30,20 @@ namespace UaidReader.ui.Implementation
         /// Hashing runs on the thread pool. The result is false when the list holds no hash for sfi
         /// or the digests differ.
         /// </summary>
-        public global::System.Threading.Tasks.Task<bool> MatchAsync(int sfi, byte[] data)
+        public Task<bool> MatchAsync(int sfi, byte[] data)
         {
-            var t = 
+            return
                 Task.Run(() =>
                 {
                     byte[] hash = this.MsgDigest.ComputeHash(data);
 
-                    if(this.Hashes.TryGetValue(sfi, out byte[] ok))
+                    if(this.Hashes.TryGetValue(sfi, out byte[] expected))
                     {
-                        return Task.FromResult(hash.SequenceEqual(ok));
+                        return Task.FromResult(hash.SequenceEqual(expected));
                     }
 
                     return Task.FromResult(false);
                 });
-            return t;
         }
 
         public static IMatchContext Parse(Stream content)
@@ -59,17 +58,17 @@ namespace UaidReader.ui.Implementation
             }
 
             // SHA-256 when the identifier equals this OID, otherwise SHA-1.
-            var hash = ((DerSequence)root[1])[0].ToString() == "2.16.840.1.101.3.4.2.1"
+            var digest = ((DerSequence)root[1])[0].ToString() == "2.16.840.1.101.3.4.2.1"
                 ? Crypto.CreateSha256()
                 : Crypto.CreateSha1();
 
             // A duplicate group number makes ToDictionary throw.
             var hashes = ((DerSequence)root[2])
                             .ToArray<DerSequence>()
-                            .Select(item => new { num = ((DerInteger)item[0]).Value.IntValue, hash = ((Asn1OctetString)item[1]).GetOctets() })
-                            .ToDictionary(item => item.num, item => item.hash);
+                            .Select(item => new { sfi = ((DerInteger)item[0]).Value.IntValue, hash = ((Asn1OctetString)item[1]).GetOctets() })
+                            .ToDictionary(item => item.sfi, item => item.hash);
 
-            return new MatchContext(hash, hashes);
+            return new MatchContext(digest, hashes);
         }
     }
 }

@@ -48,7 +48,7 @@ namespace UaidReader.ui.Implementation
                 return;
 
             this.Issuer = crt.IssuerDN.ToString();
-            this.IssuerCN = crt.IssuerDN.GetValueList(X509Name.CN).Single<string>();
+            this.IssuerCN = crt.IssuerDN.GetValueList(X509Name.CN).FirstOfType<string>();
             this.SerialNumber = crt.SerialNumber.ToByteArrayUnsigned().ToHex();
             this.Subject = crt.SubjectDN.ToString();
             this.SubjectCN = Value(crt, X509Name.CN);
@@ -77,7 +77,7 @@ namespace UaidReader.ui.Implementation
 
         private static string Value(X509Certificate crt, DerObjectIdentifier oid)
         {
-            return crt.SubjectDN.GetValueList(oid).Single<string>();
+            return crt.SubjectDN.GetValueList(oid).FirstOfType<string>();
         }
     }
 }

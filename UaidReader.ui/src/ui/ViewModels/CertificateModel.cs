@@ -24,16 +24,16 @@ namespace UaidReader.ui.ViewModels
             this.Certificate = crt;
         }
 
-        #region Getters(blding)
+        #region Getters (binding)
         public string SubjectCN
         {
             // Yields the first CN of the subject, or null when the name has none.
-            get { return this.Certificate?.SubjectDN.GetValueList(X509Name.CN).Single<string>(); }
+            get { return this.Certificate?.SubjectDN.GetValueList(X509Name.CN).FirstOfType<string>(); }
         }
 
         public string IssuerCN
         {
-            get { return this.Certificate?.IssuerDN.GetValueList(X509Name.CN).Single<string>(); }
+            get { return this.Certificate?.IssuerDN.GetValueList(X509Name.CN).FirstOfType<string>(); }
         }
 
         public string SerialNumber

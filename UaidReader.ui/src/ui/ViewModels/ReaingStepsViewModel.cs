@@ -16,28 +16,28 @@ namespace UaidReader.ui.ViewModels
         /// Returns the existing step with this id, or a new one that is not added. Reusing the
         /// existing instance keeps a status already reported.
         /// </summary>
-        public static IDataGroupInfo GetOrCreate(this ObservableCollection<IDataGroupInfo> Collection, int idx)
+        public static IDataGroupInfo GetOrCreate(this ObservableCollection<IDataGroupInfo> steps, int id)
         {
-            var rez = Collection.Where(x => x.Id == idx).FirstOrDefault();
+            var step = steps.Where(x => x.Id == id).FirstOrDefault();
 
-            return rez ?? new DataGroupInfo(idx);
+            return step ?? new DataGroupInfo(id);
         }
 
         /// <summary>
         /// Adds a missing step so later status updates show, and never creates a second step with
         /// the same Id.
         /// </summary>
-        public static IDataGroupInfo GetOrAppend(this ObservableCollection<IDataGroupInfo> Collection, int idx)
+        public static IDataGroupInfo GetOrAppend(this ObservableCollection<IDataGroupInfo> steps, int id)
         {
-            var rez = Collection.Where(x => x.Id == idx).FirstOrDefault();
+            var step = steps.Where(x => x.Id == id).FirstOrDefault();
 
-            if (rez == null)
+            if (step == null)
             {
-                rez = new DataGroupInfo(idx);
-                Collection.Add(rez);
+                step = new DataGroupInfo(id);
+                steps.Add(step);
             }
 
-            return rez;
+            return step;
         }
     }
 
@@ -53,7 +53,7 @@ namespace UaidReader.ui.ViewModels
         /// </summary>
         private static readonly List<DocumentType> includeDG11_12 = new List<DocumentType>() { DocumentType.ID, DocumentType.TT, DocumentType.TP, DocumentType.AC };
         private static readonly List<DocumentType> includeDG32 = new List<DocumentType>() { DocumentType.ID, DocumentType.TT, DocumentType.TP };
-        private static readonly List<DocumentType> includeDG33_35 = new List<DocumentType>() { DocumentType.ID };
+        private static readonly List<DocumentType> includeDG33_34 = new List<DocumentType>() { DocumentType.ID };
         
         public ReaingStepsViewModel(IAppDesktop AppDesktop, IAppCore core)
         {
@@ -96,7 +96,7 @@ namespace UaidReader.ui.ViewModels
             }
 
             // Only ID adds DG33 and DG34.
-            if (includeDG33_35.Contains(e.Type))
+            if (includeDG33_34.Contains(e.Type))
             {
                 info.Add(this.Steps.GetOrCreate(SFI.DataGroup33));
                 info.Add(this.Steps.GetOrCreate(SFI.DataGroup34));
@@ -110,9 +110,9 @@ namespace UaidReader.ui.ViewModels
                     {
                         this.Steps.Clear();
 
-                        foreach (var idata in info)
+                        foreach (var step in info)
                         {
-                            this.Steps.Add(idata);
+                            this.Steps.Add(step);
                         }
                     }
                 )            

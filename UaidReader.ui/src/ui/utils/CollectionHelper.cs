@@ -9,7 +9,7 @@ namespace UaidReader.ui.utils
         /// Returns the first element of type T, or default(T) when none exists. Further matches are
         /// ignored.
         /// </summary>
-        public static T Single<T>(this ICollection source)
+        public static T FirstOfType<T>(this ICollection source)
         {
             return source.OfType<T>().FirstOrDefault();
         }

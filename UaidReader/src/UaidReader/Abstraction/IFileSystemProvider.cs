@@ -8,7 +8,7 @@ namespace UaidReader.Abstraction
   public interface IFileSystemProvider
   {
     void DumpNewFolder();
-    void EF_DumpAsync(string name, byte[] buffer);
+    void EF_Dump(string name, byte[] buffer);
     Task<byte[]> GetFileBufferAsync(string filePath);
 
   }
