@@ -28,7 +28,7 @@ namespace UaidReader.ui
 		public static AppDesktop Current { get; private set; }
 
 		/// <summary>
-		/// Avalone Application
+		/// WPF Application
 		/// </summary>
 		public static System.Windows.Application Application
 		{
@@ -39,7 +39,7 @@ namespace UaidReader.ui
 		}
 
 		/// <summary>
-		/// Avalone MainWindow
+		/// WPF MainWindow
 		/// </summary>
 		public static System.Windows.Window MainWindow
 		{
@@ -57,7 +57,7 @@ namespace UaidReader.ui
 		/// <summary>
 		/// Selected Reader Device
 		/// </summary>
-		public ICardReader SelectCardReader { get; private set; }
+		public ICardReader SelectedCardReader { get; private set; }
 
 		/// <summary>
 		/// CertificateStorage
@@ -98,10 +98,10 @@ namespace UaidReader.ui
 		{
 			if (!IsMainThread())
 			{
-				Exception cb_e = null;
+				Exception callbackException = null;
 				// Exceptions thrown inside the dispatched callback are caught and rethrown here on
-				// the calling thread. Rethrowing with "throw cb_e" resets the stack trace to this
-				// point.
+				// the calling thread. Rethrowing with "throw callbackException" resets the stack
+				// trace to this point.
 				AppInvokeAsync(new Action(() =>
 				{
 					try
@@ -110,11 +110,11 @@ namespace UaidReader.ui
 					}
 					catch (Exception e)
 					{
-						cb_e = e;
+						callbackException = e;
 					}
 				})).Wait();
-				if (cb_e != null)
-					throw cb_e;
+				if (callbackException != null)
+					throw callbackException;
 			}
 			else
 			{
@@ -205,16 +205,16 @@ namespace UaidReader.ui
 		{
 			LogHelper.Log("[AppDesktopBase]DoCardReaderSelect..");
 
-			SelectCardReader = device as ICardReader;
-			if (SelectCardReader == null)
+			SelectedCardReader = device as ICardReader;
+			if (SelectedCardReader == null)
 			{
-				LogHelper.Log("[AppDesktopBase][DoCardReaderSelect]SelectCardReader is null");
+				LogHelper.Log("[AppDesktopBase][DoCardReaderSelect]SelectedCardReader is null");
 				Message.ShowError("Виберить зчитувач");
 				return;
 			}
 			try
 			{
-				LoginWindowShow(SelectCardReader);
+				LoginWindowShow(SelectedCardReader);
 			}
 			catch (Exception e)
 			{
@@ -235,16 +235,16 @@ namespace UaidReader.ui
 				return;
 			}
 
-			if (!SelectCardReader.IsReady)
+			if (!SelectedCardReader.IsReady)
 			{
-				LogHelper.Log("[AppDesktop][StepsWindowShow]SelectCardReader.IsReady == false");
+				LogHelper.Log("[AppDesktop][StepsWindowShow]SelectedCardReader.IsReady == false");
 				Message.ShowError("Покладіть картку на зчитувач");
 				return;
 			}
 
-			if (SelectCardReader.GetConnection() == null)
+			if (SelectedCardReader.GetConnection() == null)
 			{
-				LogHelper.Log("[AppDesktop][StepsWindowShow]SelectCardReader.GetConnection() == null");
+				LogHelper.Log("[AppDesktop][StepsWindowShow]SelectedCardReader.GetConnection() == null");
 				Message.ShowError("Покладіть картку на зчитувач");
 				return;
 			}
@@ -252,13 +252,13 @@ namespace UaidReader.ui
 			try
 			{
 				//перевірити чи вірні дані
-				StepsWindowShow(SelectCardReader.GetConnection(), data as KeyMaterial);
+				StepsWindowShow(SelectedCardReader.GetConnection(), data as KeyMaterial);
 			}
 			catch (Exception e)
 			{
 				LogHelper.Log("[AppDesktopBase][DoLoginCard]sss Exception: " + e.Message);
 				Message.ShowError(e.Message);
-				LoginWindowShow(SelectCardReader);
+				LoginWindowShow(SelectedCardReader);
 			}
 		}
 
@@ -266,15 +266,14 @@ namespace UaidReader.ui
 		{
 			// Clearing the selection here means that anything still holding the old reader, such
 			// as the background scan task, sees null after the user returns to the list.
-			SelectCardReader = null;
+			SelectedCardReader = null;
 			InvokeWait(() =>
 			{
 				LogHelper.Log("[AppDesktop][MainWindowShow]Create Views.ReadersView");
 				MainWindow.Content = new ReadersView(new UaidReader.Common.Command(DoCardReaderSelect));
 
 				LogHelper.Log("[AppDesktop][MainWindowShow]Create ReadersViewModel");
-				var vm = new ReadersViewModel(this);
-				MainWindow.DataContext = vm;
+				MainWindow.DataContext = new ReadersViewModel(this);
 			});
 		}
 
@@ -285,10 +284,10 @@ namespace UaidReader.ui
 				// When no callback is given, the current view and model are captured before they
 				// are replaced, so a cancel or a failure puts the same screen back.
 				var restoreAction = cb ?? NewRestoreAction(MainWindow.Content, MainWindow.DataContext);
-				var w = new ChangePinWindow();
-				var res = w.ShowDialog();
+				var dialog = new ChangePinWindow();
+				var dialogResult = dialog.ShowDialog();
 
-				if (res != true)
+				if (dialogResult != true)
 				{
 					restoreAction();
 					return;
@@ -302,9 +301,9 @@ namespace UaidReader.ui
 					throw new Exception("Увага! Термін дії ліцензії завершився!");
 				}
 
-				var key = new PaceKeyMaterial(w.OldPinText, AccessType.PacePin1);
-				var newpin = w.NewPinText;
-				var newpuk = w.NewPukText;
+				var key = new PaceKeyMaterial(dialog.OldPinText, AccessType.PacePin1);
+				var newpin = dialog.NewPinText;
+				var newpuk = dialog.NewPukText;
 
 				LogHelper.Log("[AppDesktop][ChangePinWindowShow]Create Views.ReadingStepsView");
 				MainWindow.Content = new ReadingStepsView();
@@ -315,7 +314,7 @@ namespace UaidReader.ui
 				{
 					try
 					{
-						var ok = await AppCore.CheckCardAsync(SelectCardReader.GetConnection(), key);
+						var ok = await AppCore.CheckCardAsync(SelectedCardReader.GetConnection(), key);
 						if (!ok)
 						{
 							throw new Exception("Помилка встановлення сесії");
@@ -361,15 +360,15 @@ namespace UaidReader.ui
 				MainWindow.DataContext = null;
 				if (restoreKey != null)
 				{
-					if (MainWindow.Content is LoginView)
+					if (MainWindow.Content is LoginView loginView)
 					{
-						((LoginView)MainWindow.Content).Restore(restoreKey);
+						loginView.Restore(restoreKey);
 					}
 				}
 			});
 		}
 
-		public void StepsWindowShow(IConnection reader, KeyMaterial key)
+		public void StepsWindowShow(IConnection connection, KeyMaterial key)
 		{
 			//LicenseManager
 			if (!UaidReader.license.LicenseManager.Verified || UaidReader.license.LicenseManager.DataEnd < DateTime.Now)
@@ -383,8 +382,7 @@ namespace UaidReader.ui
 				LogHelper.Log("[AppDesktop][StepsWindowShow]Create Views.ReadingStepsView");
 				MainWindow.Content = new ReadingStepsView();
 				//встановити модель
-				var vm = new ReaingStepsViewModel(this, AppCore);
-				MainWindow.DataContext = vm;
+				MainWindow.DataContext = new ReaingStepsViewModel(this, AppCore);
 			});
 
 			Task.Run(async () =>
@@ -393,10 +391,10 @@ namespace UaidReader.ui
 				{
 					// A failed session check sends the user back to login with the entered key
 					// pre-filled rather than showing an error.
-					var ok = await AppCore.CheckCardAsync(reader, key);
+					var ok = await AppCore.CheckCardAsync(connection, key);
 					if (!ok)
 					{
-						LoginWindowShow(SelectCardReader, key);
+						LoginWindowShow(SelectedCardReader, key);
 						return;
 					}
 
@@ -411,7 +409,7 @@ namespace UaidReader.ui
 							{
 								ChangePinWindowShow(() =>
 								{
-									LoginWindowShow(SelectCardReader);
+									LoginWindowShow(SelectedCardReader);
 								});
 
 								return;
@@ -434,7 +432,7 @@ namespace UaidReader.ui
 					Message.ShowErrorMessage("Помилка", e.Message);
 					// Any scan failure, including a null document, ends on the login screen with
 					// the key restored.
-					LoginWindowShow(SelectCardReader, key);
+					LoginWindowShow(SelectedCardReader, key);
 				}
 			});
 		}

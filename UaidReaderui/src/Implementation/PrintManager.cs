@@ -24,7 +24,7 @@ namespace UaidReader.ui.Implementation
         /// Walks up the base types so properties declared on a parent, including non-public ones,
         /// are found as well.
         /// </summary>
-        public static bool GetProperty2(this Type type, string name, out PropertyInfo prop)
+        public static bool TryGetProperty(this Type type, string name, out PropertyInfo prop)
         {
             prop = null;
             for (; type != null; type = type.BaseType)
@@ -139,19 +139,19 @@ namespace UaidReader.ui.Implementation
         private static string GetValue(IDocument document, params string[] names)
         {
             Type t = document.GetType();
-            var props = new List<string>();
+            var values = new List<string>();
             foreach (var item in names)
             {
                 PropertyInfo pi;
-                if (t.GetProperty2(item, out pi))
+                if (t.TryGetProperty(item, out pi))
                 {
                     // Only string properties give a value; others become null after the cast.
-                    props.Add(pi.GetValue(document) as string);
+                    values.Add(pi.GetValue(document) as string);
                 }
             }
             // Native and English values are joined with " / ", for example a surname in both
             // scripts on one line.
-            return StringExtensions.JoinEx(" / ", props.ToArray());
+            return StringExtensions.JoinEx(" / ", values.ToArray());
         }
 
         private static void AppendRowInfo(TableRowGroupCollection rows, IDocument document, string Description, params string[] names)
@@ -201,11 +201,11 @@ namespace UaidReader.ui.Implementation
             AppendRowInfo(t.RowGroups, document, "Посада:", "Position", "PositionEng");
 
 
-            IAuthoritySignature f;
+            IAuthoritySignature authoritySignature;
             // Only documents that carry an issuing officer's signature get this row.
-            if ((f = document as IAuthoritySignature) != null)
+            if ((authoritySignature = document as IAuthoritySignature) != null)
             {
-                t.RowGroups.Add(CreateRows(CreateCell(new Run("Підпис посадової особи") { FontWeight = FontWeights.Bold }), CreateCell(new Image() { Width = 130, Height = 60, Source = BufferToImage(f.AuthoritySignBuffer) })));
+                t.RowGroups.Add(CreateRows(CreateCell(new Run("Підпис посадової особи") { FontWeight = FontWeights.Bold }), CreateCell(new Image() { Width = 130, Height = 60, Source = BufferToImage(authoritySignature.AuthoritySignBuffer) })));
             }
 
             return t;

@@ -57,15 +57,15 @@ namespace UaidReader.ui.SCard
         {
             return device.GetHashCode();
         }
-        private bool __isRead;
+        private bool __isReady;
         public bool IsReady {
             get
             {
-                return __isRead;
+                return __isReady;
             }
             set
             {
-                SetProperty(ref __isRead, value);
+                SetProperty(ref __isReady, value);
             }
         }
 

@@ -81,7 +81,7 @@ namespace UaidReader.ui.SCard
                 {
                     // Cutting the last two characters drops the trailing double NUL before
                     // splitting, so no empty trailing name is produced.
-                    return (Encoding.UTF8.GetString(tempReadersList)).Substring(0, ReaderCount - 2).Split('\x000'); ;
+                    return (Encoding.UTF8.GetString(tempReadersList)).Substring(0, ReaderCount - 2).Split('\x000');
                 }
             }
 
@@ -92,7 +92,7 @@ namespace UaidReader.ui.SCard
         {
             // Working on a snapshot: every reader still present is taken out, and whatever remains
             // afterwards has disappeared.
-            var ResDevices = new List<ICardReaderDevice>(Devices);
+            var remainingDevices = new List<ICardReaderDevice>(Devices);
 
 
             var names = GetListReaders();
@@ -101,10 +101,10 @@ namespace UaidReader.ui.SCard
                 var Name = names[i];
                 if (!string.IsNullOrEmpty(Name))
                 {
-                    var device = ResDevices.Where(p => p.Name == Name).FirstOrDefault();
+                    var device = remainingDevices.Where(p => p.Name == Name).FirstOrDefault();
                     if (null != device)
                     {
-                        ResDevices.Remove(device);
+                        remainingDevices.Remove(device);
                     }
                     else
                     {
@@ -114,7 +114,7 @@ namespace UaidReader.ui.SCard
             }
 
 
-            foreach (var device in ResDevices)
+            foreach (var device in remainingDevices)
             {
                 Device_Removed(this, new DeviceEventArgs(device));
             }

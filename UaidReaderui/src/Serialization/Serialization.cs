@@ -40,9 +40,9 @@ namespace UaidReader.ui.Serialization
 		{
 			// Only properties marked with DataMemberAttribute are kept. They are sorted by Order,
 			// so the CSV row order follows the attributes, not the declaration order.
-			return properties.Where(propertie => propertie.IsDefined(typeof(DataMemberAttribute), false)).OrderBy(propertie =>
+			return properties.Where(property => property.IsDefined(typeof(DataMemberAttribute), false)).OrderBy(property =>
 			{
-				return propertie.GetCustomAttribute(out DataMemberAttribute dmAttr) ? dmAttr.Order : -1;
+				return property.GetCustomAttribute(out DataMemberAttribute dmAttr) ? dmAttr.Order : -1;
 			}).ToArray();
 		}
 
@@ -58,37 +58,37 @@ namespace UaidReader.ui.Serialization
 			return text;
 		}
 
-		private static void WriteObjectAsCsv1(object graph, TextWriter writer)
+		private static void WriteCsvLines(object graph, TextWriter writer)
 		{
 			// Each string property becomes one "label,value" line, and collections are written
 			// recursively item by item. Values of other types are skipped.
 			var type = graph?.GetType() ?? throw new ArgumentNullException(nameof(graph));
 
-			foreach (var propertie in OrderByDataMember(GetPropertiesAll(type)))
+			foreach (var property in OrderByDataMember(GetPropertiesAll(type)))
 			{
-				var value = propertie.GetValue(graph);
+				var value = property.GetValue(graph);
 				if (value is string str)
 				{
-					if (propertie.GetCustomAttribute(out DescriptionAttribute attr))
+					if (property.GetCustomAttribute(out DescriptionAttribute attr))
 					{
 						writer.Write(attr.Text);
 					}
-					else if (propertie.GetCustomAttribute(out DataMemberAttribute dmAttr))
+					else if (property.GetCustomAttribute(out DataMemberAttribute dmAttr))
 					{
 						writer.Write(dmAttr.Name);
 					}
 					else
 					{
-						writer.Write(propertie.Name);
+						writer.Write(property.Name);
 					}
 
 					writer.Write($",{StringToCsv(str)}\r\n");
 				}
-				else if (value is ICollection col)
+				else if (value is ICollection collection)
 				{
-					foreach (var item in col)
+					foreach (var item in collection)
 					{
-						WriteObjectAsCsv1(item, writer);
+						WriteCsvLines(item, writer);
 					}
 				}
 			}
@@ -105,7 +105,7 @@ namespace UaidReader.ui.Serialization
 				// stream.
 				using (var writer = new StreamWriter(output, Encoding.GetEncoding(1251)))
 				{
-					WriteObjectAsCsv1(graph, writer);
+					WriteCsvLines(graph, writer);
 					writer.Flush();
 				}
 
@@ -127,11 +127,11 @@ namespace UaidReader.ui.Serialization
 
 				// A null graph makes the foreach throw. That exception is caught below and
 				// reported as false.
-				foreach (PropertyInfo propertie in graph?.GetType()?.GetProperties())
+				foreach (PropertyInfo property in graph?.GetType()?.GetProperties())
 				{
-					if (propertie.GetCustomAttribute(out ImageDataMemberAttribute dmAttr))
+					if (property.GetCustomAttribute(out ImageDataMemberAttribute dmAttr))
 					{
-						if (propertie.GetValue(graph) is byte[] buffer)
+						if (property.GetValue(graph) is byte[] buffer)
 						{
 							var image = converter.Convert(buffer, null, null, null) as BitmapSource;
 							// The file name comes from the attribute's format string, filled in

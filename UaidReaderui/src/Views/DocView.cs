@@ -33,7 +33,7 @@ namespace UaidReader.ui.Views
             menu.Add(new MenuButton("Зчитати інший документ (F5)", (sender, eArgs) => {
                 // Opens the login window for the same card reader, so another document can be read
                 // without choosing the reader again.
-                AppDesktop.Current.LoginWindowShow(AppDesktop.Current.SelectCardReader);
+                AppDesktop.Current.LoginWindowShow(AppDesktop.Current.SelectedCardReader);
             }));
 
             //Перевіка ЕЦП
@@ -199,7 +199,7 @@ namespace UaidReader.ui.Views
         public DocView() : base()
         {
             InputBindings.Add(new KeyBinding(new Command((s) => {
-                AppDesktop.Current.LoginWindowShow(AppDesktop.Current.SelectCardReader);
+                AppDesktop.Current.LoginWindowShow(AppDesktop.Current.SelectedCardReader);
             }), new KeyGesture(Key.F5)));
 
             InputBindings.Add(new KeyBinding(new Command((s) => {

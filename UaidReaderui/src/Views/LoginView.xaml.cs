@@ -26,7 +26,7 @@ namespace UaidReader.ui.Views
             LoginCommand.Execute(key);
         }
 
-        private void DoCamera(object sender, IPasswordPannel pp)
+        private void DoCamera(object sender, IPasswordPannel panel)
         {
             try
             {
@@ -42,7 +42,7 @@ namespace UaidReader.ui.Views
                 {
                     // A successful scan fills the panel with the number, birth date and expiry
                     // date read from the machine-readable zone.
-                    pp.Restore(new BacKeyMaterial(result.Number, result.BirthDate, result.ExpiryDate));
+                    panel.Restore(new BacKeyMaterial(result.Number, result.BirthDate, result.ExpiryDate));
                 }
             }
             catch (Exception e)
@@ -85,10 +85,10 @@ namespace UaidReader.ui.Views
         {
             // The radio button is set first, so the matching panel becomes visible before its
             // fields are filled.
-            if (restoreKey is BacKeyMaterial)
+            if (restoreKey is BacKeyMaterial bkm)
             {
                 rbBac.IsChecked = true;
-                BacPanel.Restore((BacKeyMaterial)restoreKey);
+                BacPanel.Restore(bkm);
             }
 
             if (restoreKey is PaceKeyMaterial pkm)
@@ -98,12 +98,12 @@ namespace UaidReader.ui.Views
                 if (pkm.Access == UaidReader.Common.AccessType.PaceCan)
                 {
                     rbCan.IsChecked = true;
-                    CanPanel.Restore((PaceKeyMaterial)restoreKey);
+                    CanPanel.Restore(pkm);
                     return;
                 }
 
                 rbPin.IsChecked = true;
-                PinPanel.Restore((PaceKeyMaterial)restoreKey);
+                PinPanel.Restore(pkm);
             }
         }
     }
