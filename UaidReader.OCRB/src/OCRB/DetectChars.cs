@@ -24,13 +24,13 @@ namespace UaidReader.OCRB
         /// </summary>
         public virtual Block[][] FindBlocks()
         {
-            List<Block[]> Blocks = new List<Block[]>();
+            List<Block[]> rows = new List<Block[]>();
             using (var threshold = Image.Threshold(200, 255, ThresholdTypes.BinaryInv))
             using (var blurred = threshold.MedianBlur(3))
-            using (var Gablurred = blurred.GaussianBlur(new Size(3, 3), 2.2, 0))
-            using (var cedges = Gablurred.Canny(100, 200, 3, false))
+            using (var gaussianBlurred = blurred.GaussianBlur(new Size(3, 3), 2.2, 0))
+            using (var edges = gaussianBlurred.Canny(100, 200, 3, false))
             {
-                var superblocks = new List<Block>(cedges.FindContoursAsArray(
+                var blocks = new List<Block>(edges.FindContoursAsArray(
                     RetrievalModes.External, ContourApproximationModes.ApproxNone)
                     .Select(x =>
                     {
@@ -39,21 +39,21 @@ namespace UaidReader.OCRB
                     .Where(x => x.Bounding.Width <= 40 && x.Bounding.Width > 5 && x.Bounding.Height <= 50 && x.Bounding.Height > 10)
                     .OrderBy(x => x.Bounding.Left));
 
-                while (superblocks.Count > 0)
+                while (blocks.Count > 0)
                 {
-                    var superblock = new List<Block>();
+                    var row = new List<Block>();
 
-                    Block element = superblocks[0];
+                    Block element = blocks[0];
                     while (element != null)
                     {
-                        superblocks.Remove(element);
-                        superblock.Add(element);
+                        blocks.Remove(element);
+                        row.Add(element);
                         // Widens the box 70 px to the right, so a character joins the row when the
                         // next one starts within that gap.
-                        var h = element.Bounding + new Size(70, 0);
-                        element = superblocks.FirstOrDefault(x => x.Bounding.IntersectsWith(h));
+                        var reach = element.Bounding + new Size(70, 0);
+                        element = blocks.FirstOrDefault(x => x.Bounding.IntersectsWith(reach));
                     }
-                    Blocks.Add(superblock
+                    rows.Add(row
                         .OrderBy(x => x.Bounding.Left)
                         .ToArray());
                 }
@@ -61,7 +61,7 @@ namespace UaidReader.OCRB
             }
 
             // Every row holds at least one element, so x[0] is always valid.
-            return Blocks
+            return rows
                 .OrderBy(x => x[0].Bounding.Top)
                 .ToArray();
              

@@ -45,18 +45,18 @@ namespace UaidReader.OCRB
         {
             // Two rows of 44 characters are used; any other non-zero count of 44-character rows is
             // rejected rather than falling through to 30-character rows.
-            var res = Blocks.Where(x => x.Length == 44)
+            var lines = Blocks.Where(x => x.Length == 44)
                 .Select(x => x.Select(b => b.Bounding).ToArray()).ToArray();
-            if (res.Length == 2)
-                return res;
-            else if (res.Length != 0)
+            if (lines.Length == 2)
+                return lines;
+            else if (lines.Length != 0)
                 return null;
 
             // Otherwise exactly three 30-character rows are needed.
-            res = Blocks.Where(x => x.Length == 30)
+            lines = Blocks.Where(x => x.Length == 30)
                 .Select(x => x.Select(b => b.Bounding).ToArray()).ToArray();
-            if (res.Length == 3)
-                return res;
+            if (lines.Length == 3)
+                return lines;
 
             return null;
         }
@@ -69,19 +69,16 @@ namespace UaidReader.OCRB
             
             foreach (var line in mrzLines)
             {
-                string str = "";
-                foreach (var chars in line)
-                    using (var mask = new Mat(this.Image, chars))
-                    using (var limg = mask.ToBitmap())
-                    using (var page = Engine.Process(limg, PageSegMode.SingleChar))
+                string text = "";
+                foreach (var bounds in line)
+                    using (var charImage = new Mat(this.Image, bounds))
+                    using (var bitmap = charImage.ToBitmap())
+                    using (var page = Engine.Process(bitmap, PageSegMode.SingleChar))
                     {
-                        // An empty OCR result adds nothing, so that line comes out shorter than
-                        // its block count.
-                        var c = page.GetText().FirstOrDefault();
-
-                        str += c;
+                        // An empty OCR result adds '\0', so the line keeps its block count.
+                        text += page.GetText().FirstOrDefault();
                     }
-                MRZ.Add(str);
+                MRZ.Add(text);
             }
 
             return true;

@@ -23,10 +23,10 @@ namespace UaidReader.OCRB
 
             if (Resolutions != null && Resolutions.Length > 0)
             {
-                int MaxWidth = this.Resolutions.Max(obj => obj.Width);
+                int MaxWidth = this.Resolutions.Max(size => size.Width);
                 // The tallest height among modes with the greatest width. If no resolutions are
                 // known, MaxResolution stays at the default 0x0.
-                int MaxHeight = this.Resolutions.Where(obj => obj.Width == MaxWidth).Max(obj => obj.Height);
+                int MaxHeight = this.Resolutions.Where(size => size.Width == MaxWidth).Max(size => size.Height);
                 MaxResolution = new Size(MaxWidth, MaxHeight);
             }
         }
@@ -41,18 +41,18 @@ namespace UaidReader.OCRB
         {
             try
             {
-                var maxColorSize = 0;
+                var maxBitCount = 0;
                 var sizes = new List<Size>();
 
-                IBaseFilter bf;
-                (new FilterGraph() as IFilterGraph2).AddSourceFilterForMoniker(vidDev.Mon, null, vidDev.Name, out bf);
+                IBaseFilter sourceFilter;
+                (new FilterGraph() as IFilterGraph2).AddSourceFilterForMoniker(vidDev.Mon, null, vidDev.Name, out sourceFilter);
 
                 IEnumMediaTypes mediaTypeEnum;
-                var pinCap = DsFindPin.ByCategory(bf, PinCategory.Capture, 0);
-                pinCap.EnumMediaTypes(out mediaTypeEnum);
+                var capturePin = DsFindPin.ByCategory(sourceFilter, PinCategory.Capture, 0);
+                capturePin.EnumMediaTypes(out mediaTypeEnum);
 
                 var mediaTypes = new AMMediaType[1];
-                var mediaType = new VideoInfoHeader();
+                var videoInfo = new VideoInfoHeader();
                 IntPtr fetched = IntPtr.Zero;
 
                 // Passing IntPtr.Zero as fetched skips the count, so the loop ends only when the
@@ -60,17 +60,17 @@ namespace UaidReader.OCRB
                 mediaTypeEnum.Next(1, mediaTypes, fetched);
                 while (mediaTypes[0] != null)
                 {
-                    System.Runtime.InteropServices.Marshal.PtrToStructure(mediaTypes[0].formatPtr, mediaType);
+                    System.Runtime.InteropServices.Marshal.PtrToStructure(mediaTypes[0].formatPtr, videoInfo);
 
-                    if (mediaType.BmiHeader.Size != 0 && mediaType.BmiHeader.BitCount != 0)
+                    if (videoInfo.BmiHeader.Size != 0 && videoInfo.BmiHeader.BitCount != 0)
                     {
-                        if (mediaType.BmiHeader.BitCount > maxColorSize)
+                        if (videoInfo.BmiHeader.BitCount > maxBitCount)
                         {
                             sizes.Clear();
-                            maxColorSize = mediaType.BmiHeader.BitCount;
+                            maxBitCount = videoInfo.BmiHeader.BitCount;
                         }
 
-                        sizes.Add(new Size(mediaType.BmiHeader.Width, mediaType.BmiHeader.Height));
+                        sizes.Add(new Size(videoInfo.BmiHeader.Width, videoInfo.BmiHeader.Height));
                     }
 
                     mediaTypeEnum.Next(1, mediaTypes, fetched);

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using OpenCvSharp;
-using CaptureProperty = OpenCvSharp.VideoCaptureProperties;
 
 namespace UaidReader.OCRB
 {
@@ -14,11 +13,11 @@ namespace UaidReader.OCRB
         public IFrameDrawing Drawing { get; private set; }
         public bool IsRunning { get; private set; }
         public VideoCapture Capture { get; private set; }
-        private readonly object LockCapture = new object();
+        private readonly object captureLock = new object();
 
         private void ImageRead(VideoCapture capture)
         {
-            lock (LockCapture)
+            lock (captureLock)
             {
                 using (var mat = new Mat())
                 {
@@ -51,20 +50,20 @@ namespace UaidReader.OCRB
                     return false;
                 }
 
-                using (var app = new Mat())
+                using (var firstFrame = new Mat())
                 {
                     Capture = new VideoCapture(device.Index);
                     this.IsRunning = Capture.IsOpened();
 
-                    Capture.Set(CaptureProperty.FrameWidth, device.MaxResolution.Width);
-                    Capture.Set(CaptureProperty.FrameHeight, device.MaxResolution.Height);
+                    Capture.Set(VideoCaptureProperties.FrameWidth, device.MaxResolution.Width);
+                    Capture.Set(VideoCaptureProperties.FrameHeight, device.MaxResolution.Height);
 
                     // Reads the first frame synchronously to learn the real size and create the
                     // display buffer before the loop starts.
-                    if (Capture.Read(app)) //지원 해상도 그대로 수행
+                    if (Capture.Read(firstFrame)) //지원 해상도 그대로 수행
                     {
-                        Drawing?.NewBitmapSource(app.Width, app.Height);
-                        NewFrame(app);
+                        Drawing?.NewBitmapSource(firstFrame.Width, firstFrame.Height);
+                        NewFrame(firstFrame);
                     }
                 }
 
@@ -87,7 +86,7 @@ namespace UaidReader.OCRB
             this.IsRunning = false;
             // Waits until the read loop has left the lock, so the capture is not released during a
             // read.
-            lock (LockCapture) ;
+            lock (captureLock) ;
             Capture?.Release();
             Capture = null;
         }

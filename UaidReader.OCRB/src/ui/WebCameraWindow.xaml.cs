@@ -56,7 +56,7 @@ namespace UaidReader.ui
 
             // The id is saved before Start, so a camera that Start then rejects is still
             // remembered.
-            OCRB.Properties.Settings.Default.webcamera_id = device?.DevId;
+            OCRB.Properties.Settings.Default.webcamera_id = device.DevId;
             OCRB.Properties.Settings.Default.Save();
             window.Camera?.Start(device);
         }
@@ -82,9 +82,7 @@ namespace UaidReader.ui
                 string id = OCRB.Properties.Settings.Default.webcamera_id;
                 // Falls back to the first device when the saved id matches none; assigning
                 // SelectDevice runs DeviceChangedCallback, which starts the camera.
-                this.SelectDevice = new List<DeviceInfo>(Devices)
-                    .Where(x => x.DevId == id)
-                    .FirstOrDefault() ?? Devices[0];
+                this.SelectDevice = Devices.FirstOrDefault(x => x.DevId == id) ?? Devices[0];
             }
         }
 
@@ -96,10 +94,10 @@ namespace UaidReader.ui
         /// </summary>
         public static OCRB.Detectors.MRZStringFast Input()
         {
-            using (WebCameraWindow Window = new WebCameraWindow())
+            using (WebCameraWindow window = new WebCameraWindow())
             {
-                if (Window.ShowDialog() == true)
-                    return Window.ResultMRZ;
+                if (window.ShowDialog() == true)
+                    return window.ResultMRZ;
             }
             return null;
         }
@@ -130,11 +128,11 @@ namespace UaidReader.ui
         public void NewFrame(Mat frame)
         {
             var rect = new Rect(0, 0, 1024, 200);
-            // Example: a 1280x720 frame gives orig (128, 420), so rect becomes (128, 420, 1024,
+            // Example: a 1280x720 frame gives origin (128, 420), so rect becomes (128, 420, 1024,
             // 200).
-            var orig = new Point((frame.Width - rect.Width) / 2, frame.Height - (rect.Height + 100));
+            var origin = new Point((frame.Width - rect.Width) / 2, frame.Height - (rect.Height + 100));
 
-            rect += orig;
+            rect += origin;
             // The Mat is a view that shares pixels with frame, so the contours drawn into it
             // appear in the displayed frame.
             using (var image = new Mat(frame, rect))
@@ -143,8 +141,8 @@ namespace UaidReader.ui
             {
                 // Unsharp mask: 2.5 x sharpened minus 1 x blurred plus 2, written back into
                 // sharpen.
-                using (var tmp = sharpen.GaussianBlur(new Size(), 10, 0))
-                    Cv2.AddWeighted(sharpen, 2.5, tmp, -1, 2, sharpen);
+                using (var blurred = sharpen.GaussianBlur(new Size(), 10, 0))
+                    Cv2.AddWeighted(sharpen, 2.5, blurred, -1, 2, sharpen);
                 
                 try
                 {
@@ -176,9 +174,9 @@ namespace UaidReader.ui
                         this.IsFindTextBlock = detector.Blocks?.Length > 0;
                         if (this.IsFindTextBlock)
                         {
-                            foreach (var b in detector.Blocks)
+                            foreach (var row in detector.Blocks)
                                 image.DrawContours(
-                                    b.Select(x => x.Points).ToArray(),
+                                    row.Select(x => x.Points).ToArray(),
                                     -1,
                                     Scalar.LightGreen,
                                     thickness: 2);
@@ -202,10 +200,10 @@ namespace UaidReader.ui
         /// </summary>
         public void NewBitmapSource(int Width, int Height)
         {
-            var wB = new WriteableBitmap(Width, Height
+            var bitmap = new WriteableBitmap(Width, Height
                 , 96, 96, System.Windows.Media.PixelFormats.Bgr24, null);
             
-            this.SetValue(SourcePropertyKey, wB);
+            this.SetValue(SourcePropertyKey, bitmap);
         }
 
         public void Drawing(System.Drawing.Bitmap frame)
@@ -218,17 +216,17 @@ namespace UaidReader.ui
                 {
                     if (this.GetValue(SourcePropertyKey
                         .DependencyProperty)
-                        is WriteableBitmap wbit)
+                        is WriteableBitmap bitmap)
                     {
                         var data = frame.LockBits(new System.Drawing.Rectangle(0, 0, frame.Width, frame.Height),
                             System.Drawing.Imaging.ImageLockMode.ReadOnly,
                             frame.PixelFormat);
-                        wbit.Lock();
+                        bitmap.Lock();
                         // Copies stride x height bytes and assumes the frame has the same size and
                         // 24-bit layout as the Bgr24 buffer.
-                        CopyMemory(wbit.BackBuffer, data.Scan0, (uint)(wbit.BackBufferStride * frame.Height));
-                        wbit.AddDirtyRect(new Int32Rect(0, 0, (int)frame.Width, (int)frame.Height));
-                        wbit.Unlock();
+                        CopyMemory(bitmap.BackBuffer, data.Scan0, (uint)(bitmap.BackBufferStride * frame.Height));
+                        bitmap.AddDirtyRect(new Int32Rect(0, 0, frame.Width, frame.Height));
+                        bitmap.Unlock();
                         frame.UnlockBits(data);
                     }
                 }

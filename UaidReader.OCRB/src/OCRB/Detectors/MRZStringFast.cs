@@ -55,11 +55,11 @@ namespace UaidReader.OCRB.Detectors
         {
             // Line breaks are stripped so the zone is read as one continuous string, which makes
             // every offset below count across both lines.
-            using (var aa = new System.IO.StringReader(value.Trim().Replace("\r\n", "").Replace("\n", ""))) 
+            using (var reader = new System.IO.StringReader(value.Trim().Replace("\r\n", "").Replace("\n", ""))) 
             {               
                 // The first two characters select the layout, and any other prefix is rejected
                 // before any field is read.
-                switch (MRZReader.Read(aa, 2))
+                switch (MRZReader.Read(reader, 2))
                 {
                     case "P<":
                         DocType = DocumentType.P;
@@ -81,44 +81,44 @@ namespace UaidReader.OCRB.Detectors
                 }
 
                 // These three characters are skipped in both layouts.
-                MRZReader.Read(aa, 3);
+                MRZReader.Read(reader, 3);
 
                 if (DocType == DocumentType.P)
                 {
                     // For passports the rest of the first line is skipped, so the number starts at
                     // the second line: 2 + 3 + 39 = 44 characters.
-                    MRZReader.Read(aa, 39);
+                    MRZReader.Read(reader, 39);
 
                     // Ten characters are taken, the number followed by its check digit, and
                     // DocumentNumber receives both.
-                    Number = new DocumentNumber(MRZReader.Read(aa, 10));
-                    MRZReader.Read(aa, 3);
+                    Number = new DocumentNumber(MRZReader.Read(reader, 10));
+                    MRZReader.Read(reader, 3);
                     // Seven characters are taken, six date digits followed by the check digit; the
                     // single character after this is skipped.
-                    BirthDate = new DocumentDate(MRZReader.Read(aa, 7));
-                    MRZReader.Read(aa, 1);
-                    ExpiryDate = new DocumentDate(MRZReader.Read(aa, 7));
-                    Optional = MRZReader.Read(aa, 15);
+                    BirthDate = new DocumentDate(MRZReader.Read(reader, 7));
+                    MRZReader.Read(reader, 1);
+                    ExpiryDate = new DocumentDate(MRZReader.Read(reader, 7));
+                    Optional = MRZReader.Read(reader, 15);
                     // LastOrDefault yields '\0' if the string has ended, and that will not match a
                     // computed digit.
-                    Crc = MRZReader.Read(aa, 1).LastOrDefault();
+                    Crc = MRZReader.Read(reader, 1).LastOrDefault();
                 }
                 else
                 {
                     // In the other layouts the number follows the prefix directly, and the
                     // optional data comes before the dates.
-                    Number = new DocumentNumber(MRZReader.Read(aa, 10));
-                    Optional = MRZReader.Read(aa, 15);
-                    BirthDate = new DocumentDate(MRZReader.Read(aa, 7));
-                    MRZReader.Read(aa, 1);
-                    ExpiryDate = new DocumentDate(MRZReader.Read(aa, 7));
+                    Number = new DocumentNumber(MRZReader.Read(reader, 10));
+                    Optional = MRZReader.Read(reader, 15);
+                    BirthDate = new DocumentDate(MRZReader.Read(reader, 7));
+                    MRZReader.Read(reader, 1);
+                    ExpiryDate = new DocumentDate(MRZReader.Read(reader, 7));
 
-                    MRZReader.Read(aa, 3);
-                    Optional2 = MRZReader.Read(aa, 11);
+                    MRZReader.Read(reader, 3);
+                    Optional2 = MRZReader.Read(reader, 11);
 
                     // The overall check digit is the character that follows the nationality and
                     // the second line's optional data.
-                    Crc = MRZReader.Read(aa, 1).LastOrDefault();
+                    Crc = MRZReader.Read(reader, 1).LastOrDefault();
                 }
             }
         }
