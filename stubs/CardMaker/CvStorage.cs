@@ -1,6 +1,6 @@
 // Stand-in tool (card maker for the virtual chip): a BSI certificate storage (BSI.Abstraction.IStorage)
 // over the folder of CV certificates (*.cvcert) and terminal keys (<name>.key) that the maker writes,
-// for callers that read fingerprints (J16).
+// for callers that read fingerprints.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -244,7 +244,7 @@ namespace UaidReader.Tests.EndToEnd
         }
 
         /// <summary>
-        /// J16: chip authentication as DG14 says (ECDH AES, DH 3DES, ECDH 3DES), terminal
+        /// Chip authentication as DG14 says (ECDH AES, DH 3DES, ECDH 3DES), terminal
         /// authentication with the maker's chain, then DG3. A chain under another CVCA of the same
         /// name fails TA: DG3 is not read, the rest still is.
         /// </summary>

@@ -23,7 +23,7 @@ using XmlExport = UaidReader.Core.Serialization.Serialization;
 namespace UaidReader.Tests.Reader
 {
     /// <summary>
-    /// The reader program's card readers (J2), certificates (J13) and exports (J9, J10).
+    /// The reader program's card readers, certificates and exports.
     /// </summary>
     [Collection("VirtualReader")]
     public class ReaderTests

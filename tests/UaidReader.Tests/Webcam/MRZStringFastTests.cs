@@ -25,7 +25,7 @@ namespace UaidReader.Tests.Webcam
         static string[] Zone(string name) => name == "TD3" ? Td3 : name == "TD1" ? Td1 : new[] { Td1[0], "9001011F3001019UKRAB<<<<<<<<<4", Td1[2] };
 
         /// <summary>
-        /// J4: the OCR lines joined as WebCameraWindow joins them, checked, then handed to BAC as
+        /// The OCR lines joined as WebCameraWindow joins them, checked, then handed to BAC as
         /// LoginView does.
         /// </summary>
         [Theory]

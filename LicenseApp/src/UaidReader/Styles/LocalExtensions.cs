@@ -16,9 +16,9 @@ namespace UaidReader.Styles
 		/// </summary>
 		public static void ForWindowFromTemplate(this object templateFrameworkElement, Action<Window> action)
 		{
-			if ((templateFrameworkElement as FrameworkElement).TemplatedParent is Window obj)
+			if ((templateFrameworkElement as FrameworkElement).TemplatedParent is Window window)
 			{
-				action(obj);
+				action(window);
 			}
 		}
 
