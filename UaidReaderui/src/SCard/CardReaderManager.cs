@@ -72,12 +72,12 @@ namespace UaidReader.ui.SCard
 
             // The first call passes no buffer and only learns the required length; the second
             // fills a buffer of that size.
-            if (WinSCardAPIWrapper.SCardListReaders(contextPoint, null, null, ref ReaderCount) == 0)
+            if (WinSCardAPIWrapper.SCardListReaders(contextPoint, null, null, ref ReaderCount) == (int)ErrorCode.Success)
             {
                 byte[] tempReadersList = new byte[ReaderCount];
                 // The list is a multi-string of names each ending in NUL, plus a final NUL; a
                 // count of 2 or less means no reader names.
-                if (WinSCardAPIWrapper.SCardListReaders(contextPoint, null, tempReadersList, ref ReaderCount) == 0 && 2 < ReaderCount)
+                if (WinSCardAPIWrapper.SCardListReaders(contextPoint, null, tempReadersList, ref ReaderCount) == (int)ErrorCode.Success && 2 < ReaderCount)
                 {
                     // Cutting the last two characters drops the trailing double NUL before
                     // splitting, so no empty trailing name is produced.

@@ -26,7 +26,7 @@ namespace UaidReader.Apdu
                 {
                     Data = inData.Take(inData.Length - SW_LENGTH).ToArray();
                 }
-                SW1 = inData[inData.Length - 2];
+                SW1 = inData[inData.Length - SW_LENGTH];
                 SW2 = inData[inData.Length - 1];
             }
         }
