@@ -104,7 +104,8 @@ namespace UaidReader.Implementation
 
 		/// <summary>
 		/// Dispatches on key type and cipher. ECDH supports AES or 3DES, DH supports 3DES only.
-		/// Every other pair throws. Writes the COOKIES_INDEX_CA_PK_PCD cookie, overwriting any earlier value.
+		/// Every other pair throws. Writes the COOKIES_INDEX_CA_PK_PCD cookie, overwriting any
+		/// earlier value.
 		/// </summary>
 		public async static Task<IApduContext> CreateSession(IApduContext context, KeyInfo keyInfo, AlgInfo algInfo, byte[] pubkey, Dictionary<int, byte[]> cookies)
 		{
